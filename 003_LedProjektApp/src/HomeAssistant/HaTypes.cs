@@ -1,0 +1,66 @@
+namespace LedProjekt.App.HomeAssistant;
+
+public sealed record HaSensorConfig
+{
+    public required string Name           { get; init; }
+    public required string UniqueId       { get; init; }
+    public required string ObjectId       { get; init; }
+    public required string StateTopic     { get; init; }
+    public required string AvailabilityTopic { get; init; }
+    /// <summary>
+    /// These defaults apply when the object initializer leaves them out.
+    /// </summary>
+    public string PayloadAvailable        { get; init; } = "online";
+    public string PayloadNotAvailable     { get; init; } = "offline";
+    public string DeviceClass             { get; init; } = "temperature";
+    public string UnitOfMeasurement       { get; init; } = "°C";
+    public string StateClass              { get; init; } = "measurement";
+    /// <summary>
+    /// Qos has no initializer, so it stays 0 unless set when the record is created.
+    /// </summary>
+    public int Qos                        { get; init; }
+    public required HaDevice Device       { get; init; }
+}
+
+public sealed record HaRgb
+{
+    /// <summary>
+    /// Each channel is a byte, so colour values are limited to 0–255.
+    /// </summary>
+    public byte R { get; init; }
+    public byte G { get; init; }
+    public byte B { get; init; }
+}
+
+public sealed record HaLightState
+{
+    /// <summary>
+    /// Only State must be set; the other fields may be null.
+    /// </summary>
+    public required string State  { get; init; }
+    public int?            Brightness { get; init; }
+    public HaRgb?          Color  { get; init; }
+    public string?         ColorMode { get; init; }
+    public string?         Effect { get; init; }
+}
+
+public sealed record HaLightCommand
+{
+    /// <summary>
+    /// Every member is nullable, so a command can carry any subset of fields.
+    /// </summary>
+    public string? State      { get; init; }
+    public int?    Brightness { get; init; }
+    public HaRgb?  Color      { get; init; }
+    public string? Effect     { get; init; }
+    public string? Flash      { get; init; }
+}
+
+/// <summary>Describes a registered light entity.</summary>
+public sealed record HaLightEntity(
+    string ObjectId,
+    string Name,
+    string UniqueId,
+    Core.Capability.LedDevice Device,
+    string[] EffectList,
+    bool IsMaster);
