@@ -71,7 +71,7 @@ public static class AioTowerPreset
         new CurvePoint(65, 28),
         new CurvePoint(75, 55),
         new CurvePoint(88, 100)
-    ], HysteresisC: 3);
+    ], HysteresisPercent: 3);
 
     private static FanCurve RadiatorCurve { get; } = new(
     [
@@ -80,7 +80,7 @@ public static class AioTowerPreset
         new CurvePoint(75, 45),
         new CurvePoint(85, 70),
         new CurvePoint(92, 100)
-    ], HysteresisC: 3);
+    ], HysteresisPercent: 3);
 
     private static FanCurve CaseCurve { get; } = new(
     [
@@ -89,12 +89,12 @@ public static class AioTowerPreset
         new CurvePoint(75, 50),
         new CurvePoint(85, 72),
         new CurvePoint(92, 100)
-    ], HysteresisC: 3);
+    ], HysteresisPercent: 3);
 
     private static FanTuning PumpTuning { get; } = new(
-        SmoothingAlpha: 4, HysteresisC: 10, MinChangePercent: 0,
-        EmaTimeConstantSeconds: 3, MinPercent: 25, MaxPercent: 100,
-        AllowDutyCycling: false, ModeResponseTauSeconds: 30, MaxDutyRampPerTick: 1);
+        TempHysteresisC: 10,
+        TempSmoothingSeconds: 3, MinPercent: 25, MaxPercent: 100,
+        ZeroRpmEnabled: false);
 
     /// <summary>
     /// `with` copies every Silent setting and changes only the floor: 15% for radiator fans, 12%

@@ -160,7 +160,7 @@ public sealed class CommandRouter : IDisposable
         var rgb = new RgbColor(color.R, color.G, color.B);
         // Brightness is clamped before scaling, so 300 becomes 1.0 and -5 becomes 0.0, while the
         // stored state keeps the unclamped value.
-        var ctx = new EffectContext(rgb, 1.0, Math.Clamp(bright, 0, 255) / 255.0);
+        var ctx = new EffectContext(rgb, 1.0, Math.Clamp(bright, 0, 255) / 255.0, null);
 
         // Blink is checked before hardware effects, so an effect list entry named Blink never
         // reaches the OpenRGB mode path.

@@ -402,7 +402,7 @@ public sealed class LedController : IDisposable, IAsyncDisposable
 
         EffectContext context = state.Context;
         // Base color scaled by brightness. "off" always sends black.
-        RgbColor color = state.Mode == "off" ? RgbColor.Black : context.BaseColor.Scale(context.Brightness);
+        RgbColor color = state.Mode == "off" ? RgbColor.Black : ColorMath.Scale(context.BaseColor, context.Brightness);
         if (state.Effect is not null)
         {
             // Temperature-reactive maps look up temperature HERE, once per tick —

@@ -18,7 +18,7 @@ public sealed class VirtualSensorSetting
     /// <summary>Channel id of the form <c>/virtual/&lt;id&gt;</c> — the stable handle the rest of the app keys off.</summary>
     public string Id { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
-    /// <summary>One of "Max" | "Min" | "Avg" | "Sum" (see <see cref="Core.Capability.VirtualSensorOp"/>).</summary>
+    /// <summary>One of "Max" | "Min" | "Average" (see <see cref="Core.Capability.VirtualSensorOp"/>).</summary>
     public string Op { get; set; } = "Max";
     /// <summary>
     /// Operands of the aggregation, usually sensor ids.
