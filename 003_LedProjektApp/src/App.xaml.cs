@@ -188,7 +188,7 @@ public partial class App : Application, IDisposable
         // (OpenRGB or Aura direct). Idle until the user opens the Editor view or
         // a fx.* command arrives via HA / API.
         _effectRunner = new LedProjekt.App.FxControl.EffectRunner(
-            controllerFactory: providerId => providerId switch
+            providerResolver: providerId => providerId switch
             {
                 "openrgb" => _openRgb,
                 "asus-aura-direct" => _auraDirect,
@@ -232,11 +232,11 @@ public partial class App : Application, IDisposable
             _haBridge = new HomeAssistantBridge(
                 detector: detector,
                 openRgb: _openRgb,
-                aura: _auraDirect,
+                auraDirect: _auraDirect,
                 fanController: _fanController,
-                sensors: sensorProvider,
+                sensorProvider: sensorProvider,
                 settings: haSettings,
-                effectController: _effectRunner.Controller);
+                ledController: _effectRunner.Controller);
             _haBridge.Start();
         }
         catch (Exception ex)

@@ -40,8 +40,8 @@ public sealed class HidScannerService
 {
     /// <summary>
     /// Only VIDs that <c>LedProjekt</c> currently addresses itself belong to
-    /// <see cref="HidDeviceStatus.ManagedByController"/>. Everything else in <see cref="KnownVendors"/> is
-    /// <see cref="HidDeviceStatus.IndirectlyManaged"/>.
+    /// <see cref="HidDeviceStatus.Managed"/>. Everything else in <see cref="KnownVendors"/> is
+    /// <see cref="HidDeviceStatus.KnownUnsupported"/>.
     /// </summary>
     private static readonly HashSet<int> ManagedVids = new() { 0x0B05 };
 
@@ -117,10 +117,10 @@ public sealed class HidScannerService
             // ManagedVids is checked first, so a VID in both sets (0x0B05) counts as
             // ManagedByController.
             HidDeviceStatus status = ManagedVids.Contains(vid)
-                ? HidDeviceStatus.ManagedByController
+                ? HidDeviceStatus.Managed
                 : KnownVendors.ContainsKey(vid)
-                    ? HidDeviceStatus.IndirectlyManaged
-                    : HidDeviceStatus.Inventory;
+                    ? HidDeviceStatus.KnownUnsupported
+                    : HidDeviceStatus.Generic;
 
             results.Add(new HidDeviceInfo(
                 Vid: vid,

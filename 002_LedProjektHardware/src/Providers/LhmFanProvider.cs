@@ -145,7 +145,7 @@ namespace LedProjekt.Hardware.Providers
                         IsWritable: writable,
                         CurrentRpm: rpm,
                         ProviderId: Id,
-                        HardwarePath: $"{hardware.Name} — {sensor.Name}"));
+                        RawName: $"{hardware.Name} — {sensor.Name}"));
                 }
             }
             foreach (IHardware sub in hardware.SubHardware)

@@ -70,7 +70,7 @@ namespace LedProjekt.Hardware.Providers
                         Kind: kind.Value,
                         Unit: GetUnit(sensor.SensorType),
                         ProviderId: Id,
-                        Value: sensor.Value is float value ? value : null));
+                        CurrentValue: sensor.Value is float value ? value : null));
                     }
                 }
             }

@@ -140,7 +140,7 @@ public sealed class FanController : IDisposable, IAsyncDisposable
             _targetControllers.Remove(profile.FanId);
             _unresolvedTempFans.Remove(profile.FanId);
 
-            if (profile.Mode == FanMode.Auto)
+            if (profile.Mode == FanMode.BiosDefault)
             {
                 // Cancel test for this fan
                 CancelTestLocked(profile.FanId);
@@ -354,7 +354,7 @@ public sealed class FanController : IDisposable, IAsyncDisposable
         {
             switch (profile.Mode)
             {
-                case FanMode.Auto:
+                case FanMode.BiosDefault:
                     await ReleaseToBiosAsync(fan, profile, ct).ConfigureAwait(false);
                     return;
                 case FanMode.Off:
@@ -366,8 +366,8 @@ public sealed class FanController : IDisposable, IAsyncDisposable
                     await WritePwmAsync(fan, manual, ct).ConfigureAwait(false);
                     RecordState(fan, profile, manual, null, null);
                     return;
-                case FanMode.Curve:
-                case FanMode.Target:
+                case FanMode.Auto:
+                case FanMode.TargetTemp:
                     // An unreadable source fails safe to firmware control. The warning is logged
                     // once per fan until a reading succeeds again.
                     var tempC = ReadTempC(profile.TempSensorId, snapshot);
@@ -381,7 +381,7 @@ public sealed class FanController : IDisposable, IAsyncDisposable
                     }
                     using (_gate.EnterScope()) _unresolvedTempFans.Remove(fan.Id);
 
-                    if (profile.Mode == FanMode.Target)
+                    if (profile.Mode == FanMode.TargetTemp)
                     {
                         TargetTempController? controller;
                         using (_gate.EnterScope())
@@ -493,7 +493,7 @@ public sealed class FanController : IDisposable, IAsyncDisposable
     /// <param name="fan">Fan hardware snapshot.</param>
     /// <param name="profile">Profile that triggered the release.</param>
     private void RecordReleasedState(LedProjekt.Core.Capability.FanChannel fan, FanProfile profile)
-        => RecordState(fan, profile with { Mode = FanMode.Auto }, 0, null);
+        => RecordState(fan, profile with { Mode = FanMode.BiosDefault }, 0, null);
 
     /// <summary>Returns the write serialization gate for <paramref name="fanId"/>, creating it on first
     /// use.</summary>
@@ -568,7 +568,7 @@ public sealed class FanController : IDisposable, IAsyncDisposable
                 profile = _profiles.GetOrDefault(fanId);
                 // The profile or test state may have changed between scheduling and running. The
                 // release goes ahead only if the fan is still Auto and not under test.
-                if (profile.Mode != FanMode.Auto || _tests.ContainsKey(fanId)) return;
+                if (profile.Mode != FanMode.BiosDefault || _tests.ContainsKey(fanId)) return;
             }
             var fan = await ResolveWritableFanAsync(fanId, CancellationToken.None).ConfigureAwait(false);
             // Up to three attempts 100 ms apart. Failure after that is only logged here.
@@ -945,7 +945,7 @@ public sealed class FanController : IDisposable, IAsyncDisposable
                 profile = _profiles.GetOrDefault(fanId);
                 // With the loop running and a non-Auto profile, the loop takes the fan over on its
                 // next tick, so no release is needed.
-                if (profile.Mode != FanMode.Auto && IsRunning) { completed = true; return; }
+                if (profile.Mode != FanMode.BiosDefault && IsRunning) { completed = true; return; }
             }
             var fan = await ResolveWritableFanAsync(fanId, CancellationToken.None).ConfigureAwait(false);
             for (var attempt = 0; attempt < 3; attempt++)

@@ -17,31 +17,6 @@ namespace LedProjekt.App.FxControl {
         void OnStopped();
     }
 }
-namespace LedProjekt.App.HomeAssistant {
-    /// <summary>
-    /// Was kann ein gegebenes HA-Light?
-    /// </summary>
-    public enum HaLightCapability : int {
-        
-        /// <summary>
-        /// The values are sequential from zero, not bit flags, so a light with several abilities
-        /// cannot be stored as one combined value.
-        /// </summary>
-        Dimmable = 0,
-        
-        /// <summary>
-        /// Colour temperature is a separate ability from colour, so code must not infer one from
-        /// the other.
-        /// </summary>
-        ColorTemp = 1,
-        
-        /// <summary>
-        /// Explicit numbers are kept so that stored or exchanged values keep their meaning;
-        /// appending new abilities is fine, renumbering is not.
-        /// </summary>
-        Color = 2,
-    }
-}
 namespace LedProjekt.App.Services {
     
     /// <summary>
@@ -53,13 +28,13 @@ namespace LedProjekt.App.Services {
         bool IsInstalled { get; }
 
         /// <summary>Currently installed version as reported by Velopack.</summary>
-        string CurrentVersion { get; }
+        string? CurrentVersion { get; }
 
         /// <summary>Probes the source for a newer release.</summary>
-        System.Threading.Tasks.Task<Velopack.UpdateInfo> CheckForUpdatesAsync();
+        System.Threading.Tasks.Task<Velopack.UpdateInfo?> CheckForUpdatesAsync();
 
         /// <summary>Downloads the package for the given release.</summary>
-        System.Threading.Tasks.Task DownloadUpdatesAsync(Velopack.UpdateInfo update, System.Action<int> progress);
+        System.Threading.Tasks.Task DownloadUpdatesAsync(Velopack.UpdateInfo update, System.Action<int>? progress);
 
         /// <summary>Applies the given release once the process has exited.</summary>
         void WaitExitThenApplyUpdates(Velopack.UpdateInfo update);

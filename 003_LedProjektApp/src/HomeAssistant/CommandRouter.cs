@@ -315,7 +315,7 @@ public sealed class CommandRouter : IDisposable
         var sensor = profile.TempSensorId;
         // An empty or null sensor id is replaced for Auto and Custom only; Manual keeps what the
         // profile has.
-        if ((mode is FanMode.Auto or FanMode.Custom) && string.IsNullOrEmpty(sensor))
+        if ((mode is FanMode.Auto or FanMode.TargetTemp) && string.IsNullOrEmpty(sensor))
             sensor = "synthetic:adaptive-max";
         _fanController.UpdateProfile(profile with { Mode = mode, TempSensorId = sensor });
 

@@ -14,10 +14,10 @@ public static class FanModeOptions
     public static readonly string[] Options =
     {
         ToLabel(FanMode.Auto),
-        ToLabel(FanMode.CurveTarget),
+        ToLabel(FanMode.TargetTemp),
         ToLabel(FanMode.Manual),
         ToLabel(FanMode.Off),
-        ToLabel(FanMode.Bios),
+        ToLabel(FanMode.BiosDefault),
     };
 
     /// <summary>
@@ -26,10 +26,10 @@ public static class FanModeOptions
     public static string ToLabel(FanMode mode) => mode switch
     {
         FanMode.Auto        => "Auto",
-        FanMode.CurveTarget => "Target",
+        FanMode.TargetTemp  => "Target",
         FanMode.Manual      => "Manual",
         FanMode.Off         => "Off",
-        FanMode.Bios        => "BIOS",
+        FanMode.BiosDefault => "BIOS",
         _                   => "BIOS",
     };
 
@@ -41,12 +41,12 @@ public static class FanModeOptions
             case "auto":   mode = FanMode.Auto;        return true;
             case "target":
             // "ziel" is accepted as well as "target".
-            case "ziel":   mode = FanMode.CurveTarget; return true;
+            case "ziel":   mode = FanMode.TargetTemp; return true;
             case "manual": mode = FanMode.Manual;      return true;
             case "off":    mode = FanMode.Off;         return true;
-            case "bios":   mode = FanMode.Bios;        return true;
+            case "bios":   mode = FanMode.BiosDefault; return true;
             // Returns false; Bios is assigned only because the out value must be set.
-            default:       mode = FanMode.Bios;        return false;
+            default:       mode = FanMode.BiosDefault; return false;
         }
     }
 }

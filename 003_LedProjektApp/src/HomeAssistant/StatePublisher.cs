@@ -118,10 +118,10 @@ public sealed class StatePublisher : IDisposable
         if (_fanController is null)
             return FanModeOptions.Options[^1];
         if (!select.IsMaster && select.FanId is not null)
-            return _fanController.GetProfile(select.FanId).Mode.ToLabel();
+            return FanModeOptions.ToLabel(_fanController.GetProfile(select.FanId).Mode);
         var modes = registry.Selects
             .Where(s => !s.IsMaster && s.FanId is not null)
-            .Select(s => _fanController.GetProfile(s.FanId!).Mode.ToLabel())
+            .Select(s => FanModeOptions.ToLabel(_fanController.GetProfile(s.FanId!).Mode))
             .Distinct()
             .ToList();
         // One distinct mode gives that mode. Several modes give the first select's mode. No fan

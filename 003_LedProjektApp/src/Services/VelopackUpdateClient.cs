@@ -25,7 +25,7 @@ internal sealed class VelopackUpdateClient : IUpdateClient
 
     public Task<UpdateInfo?> CheckForUpdatesAsync() => _manager.CheckForUpdatesAsync();
 
-    public Task DownloadUpdatesAsync(UpdateInfo update, Action<int> progress)
+    public Task DownloadUpdatesAsync(UpdateInfo update, Action<int>? progress)
         => _manager.DownloadUpdatesAsync(update, progress);
 
     public void WaitExitThenApplyUpdates(UpdateInfo update)

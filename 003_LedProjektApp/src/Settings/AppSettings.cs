@@ -24,7 +24,7 @@ public sealed record AppSettings
 
     /// <summary>
     /// Shell navigation layout. One of <c>"Sidebar"</c> (default) or
-    /// <c>"Topbar"</c>. Old builds that didn't carry this field
+    /// <c>"TopTabs"</c>. Old builds that didn't carry this field
     /// deserialise to the C# default.
     /// </summary>
     public string NavigationStyle { get; init; } = "Sidebar";
@@ -91,4 +91,21 @@ public sealed record AppSettings
         Network       = NetworkSettings.Default,
         Api           = ApiSettings.Default,
     };
+}
+
+public sealed record NetworkSettings
+{
+    public string HaUrl { get; init; } = "";
+    public string HaToken { get; init; } = "";
+    public Dictionary<string, string> HaLamps { get; init; } = new();
+
+    /// <summary>
+    /// Returns a fresh instance on every access, so callers never share one HaLamps dictionary.
+    /// </summary>
+    public static NetworkSettings Default => new();
+}
+public sealed record UpdatesSettings
+{
+    public string Channel { get; init; } = "";
+    public static UpdatesSettings Default => new();
 }

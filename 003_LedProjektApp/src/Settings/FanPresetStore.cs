@@ -87,10 +87,10 @@ public sealed class FanPresetStore
         // A preset stores no version or enabled flag, so a loaded preset always has the controller
         // enabled. A tick interval of zero or less becomes 1000 ms.
         return new FanProfileSet(
-            version: 1,
-            controllerEnabled: true,
-            tickIntervalMs: dto.TickIntervalMs <= 0 ? 1000 : dto.TickIntervalMs,
-            profiles: profiles);
+            Version: 1,
+            ControllerEnabled: true,
+            TickIntervalMs: dto.TickIntervalMs <= 0 ? 1000 : dto.TickIntervalMs,
+            Profiles: profiles);
     }
 
     public void Save(string name, FanProfileSet set)

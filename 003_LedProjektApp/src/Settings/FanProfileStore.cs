@@ -41,7 +41,7 @@ internal sealed class FanProfileDto
     /// These initial values stay in place for any member missing from the JSON, for example older
     /// files without TargetTempC.
     /// </summary>
-    public FanMode Mode { get; set; } = FanMode.Curve;
+    public FanMode Mode { get; set; } = FanMode.Auto;
     public double ManualPercent { get; set; } = 50;
     public double TargetTempC { get; set; } = 75;
     public FanCurveDto Curve { get; set; } = new();
@@ -217,10 +217,10 @@ public sealed class FanProfileStore
             foreach (var (key, dto) in data.Profiles)
                 profiles[key] = dto.ToModel(key);
             return new FanProfileSet(
-                version: data.Version,
-                controllerEnabled: data.ControllerEnabled,
-                tickIntervalMs: data.TickIntervalMs <= 0 ? 1000 : data.TickIntervalMs,
-                profiles: profiles);
+                Version: data.Version,
+                ControllerEnabled: data.ControllerEnabled,
+                TickIntervalMs: data.TickIntervalMs <= 0 ? 1000 : data.TickIntervalMs,
+                Profiles: profiles);
         }
         catch (Exception ex)
         {

@@ -57,7 +57,7 @@ public sealed partial class FanChannelViewModel : ObservableObject
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsManualMode))]
     [NotifyPropertyChangedFor(nameof(IsTargetTempMode))]
-    private FanMode mode = FanMode.Curve;
+    private FanMode mode = FanMode.Auto;
     /// <summary>
     /// This is notified through Mode, so it needs no backing field.
     /// </summary>
@@ -66,7 +66,7 @@ public sealed partial class FanChannelViewModel : ObservableObject
     [ObservableProperty] private double manualPercent = 50;
     [ObservableProperty] private double targetTempC = 75;
 
-    public bool IsTargetTempMode => Mode == FanMode.TargetTemperature;
+    public bool IsTargetTempMode => Mode == FanMode.TargetTemp;
 
     /// <summary>Measured RPM ↔ percent calibration; null until this header has been measured.</summary>
     [ObservableProperty]

@@ -266,12 +266,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         try
         {
-            // Recorded as a static hardware write with no colour, so the controller state holds
+            // Recorded as a hardware write with no context, so the controller state holds
             // the mode name and no effect ticker.
             await LedController.WriteHardwareAsync(
                 [vm.Device],
                 () => _ledProvider.SetEffectModeAsync(vm.Device, vm.ModeName, CancellationToken.None),
-                "hardware", isStatic: true, activeMode: vm.ModeName, color: null).ConfigureAwait(true);
+                "hardware", effectId: vm.ModeName, context: null).ConfigureAwait(true);
             AppLogger.Info($"  OK mode '{vm.ModeName}' on '{vm.Name}'");
             StatusMessage = $"Modus '{vm.ModeName}' auf '{vm.Name}' gesetzt.";
         }
@@ -334,7 +334,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             targets.Select(t => t.Device),
             effect,
             context,
-            readCpuTempC: ReadEffectTempC).ConfigureAwait(true);
+            temperature: ReadEffectTempC).ConfigureAwait(true);
 
         StatusMessage = targets.Length == 1
             ? $"Effekt '{effect.Name}' läuft auf '{targets[0].Name}'."
@@ -604,7 +604,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         HomeAssistant = new HomeAssistantViewModel(
             _settings.HomeAssistant,
             haBridge,
-            applySettings: updated =>
+            persist: updated =>
             {
                 // Each callback reads the current _settings field at call time, so it keeps
                 // changes made elsewhere since construction and replaces only its own section.
@@ -614,7 +614,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             });
         Network = new NetworkViewModel(
             _settings.Network,
-            applySettings: updated =>
+            persist: updated =>
             {
                 _settings = _settings with { Network = updated };
                 _settingsStore.Save(_settings);
@@ -622,7 +622,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         About = new AboutUpdateViewModel(
             updateService ?? new LedProjekt.App.Services.UpdateService(_settings.Updates.Channel),
             _settings.Updates,
-            applySettings: updated =>
+            persist: updated =>
             {
                 _settings = _settings with { Updates = updated };
                 _settingsStore.Save(_settings);
@@ -1690,7 +1690,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // The role comes from id, name and custom label together, so a custom label can change
             // a fan's role.
             var role = AioTowerPreset.Classify($"{fan.Id} {fan.Name} {fan.CustomLabel}");
-            fan.Mode = FanMode.Curve;
+            fan.Mode = FanMode.Auto;
             fan.LoadCurvePoints(AioTowerPreset.CurveFor(role));
             fan.LoadTuning(AioTowerPreset.TuningFor(role));
             // Case fans follow the hottest component; pump and radiator keep
@@ -1743,7 +1743,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (vm == null || _fanController == null) return;
 
         // Temperature-driven modes need a source; bind a sensible default.
-        var needsTemp = vm.Mode is FanMode.Curve or FanMode.TargetTemp;
+        var needsTemp = vm.Mode is FanMode.Auto or FanMode.TargetTemp;
         if (needsTemp && string.IsNullOrEmpty(vm.TempSensorId))
         {
             var picked = PickDefaultTempSource(vm);
@@ -1772,7 +1772,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         // Setting the property runs OnFanControllerEnabledChanged, which enables the controller
         // and starts the poll timer.
-        if (!FanControllerEnabled && vm.Mode != FanMode.Bios)
+        if (!FanControllerEnabled && vm.Mode != FanMode.BiosDefault)
         {
             FanControllerEnabled = true;
             StatusMessage = $"Fan '{vm.DisplayName}' → {vm.Mode} · Lüftersteuerung automatisch aktiviert.";

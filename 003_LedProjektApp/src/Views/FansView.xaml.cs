@@ -112,7 +112,7 @@ public partial class FansView : UserControl
         if (sender is not Slider slider) return;
         if (slider.DataContext is not FanChannelViewModel fan) return;
         // In any other mode the slider value is not what gets applied, so moving it sends nothing.
-        if (fan.Mode != FanMode.FixedDuty) return;
+        if (fan.Mode != FanMode.Manual) return;
         if (DataContext is not MainViewModel vm) return;
         if (vm.ApplyFanProfileCommand.CanExecute(fan))
             vm.ApplyFanProfileCommand.Execute(fan);
