@@ -33,8 +33,8 @@ public sealed record HidDeviceInfo(
 }
 
 /// <summary>
-/// Each device falls into one of three tiers: ManagedByController for ManagedVids,
-/// IndirectlyManaged for other KnownVendors, and Inventory for everything else.
+/// Each device falls into one of three tiers: Managed for ManagedVids,
+/// KnownUnsupported for other KnownVendors, and Generic for everything else.
 /// </summary>
 public sealed class HidScannerService
 {
@@ -115,7 +115,7 @@ public sealed class HidScannerService
 
             string label = KnownVendors.TryGetValue(vid, out string? name) ? name : "Unknown";
             // ManagedVids is checked first, so a VID in both sets (0x0B05) counts as
-            // ManagedByController.
+            // Managed.
             HidDeviceStatus status = ManagedVids.Contains(vid)
                 ? HidDeviceStatus.Managed
                 : KnownVendors.ContainsKey(vid)
