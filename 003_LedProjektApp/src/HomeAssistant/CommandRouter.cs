@@ -310,20 +310,20 @@ public sealed class CommandRouter : IDisposable
 
     private void ApplyFanMode(string fanId, FanMode mode)
     {
-        // Auto and Custom curves need a sensor; fall back to the adaptive max reading.
+        // Auto and TargetTemp need a sensor; fall back to the adaptive max reading.
         var profile = _fanController!.GetProfile(fanId);
         var sensor = profile.TempSensorId;
-        // An empty or null sensor id is replaced for Auto and Custom only; Manual keeps what the
+        // An empty or null sensor id is replaced for Auto and TargetTemp only; Manual keeps what the
         // profile has.
         if ((mode is FanMode.Auto or FanMode.TargetTemp) && string.IsNullOrEmpty(sensor))
             sensor = "synthetic:adaptive-max";
         _fanController.UpdateProfile(profile with { Mode = mode, TempSensorId = sensor });
 
         // HA is an explicit action — activating the controller is what makes the
-        // curve drive the fan then. Manual mode does not need the controller enabled.
-        if (mode != FanMode.Manual && !_fanController.Profiles.ControllerEnabled)
+        // mode drive the fan then. Only the firmware hand-back runs without the controller.
+        if (mode != FanMode.BiosDefault && !_fanController.Profiles.ControllerEnabled)
         {
-            // Enabling is one-way here; switching to Manual never disables the controller.
+            // Enabling is one-way here; switching to BIOS never disables the controller.
             _fanController.SetControllerEnabled(true);
             AppLogger.Info("HA: fan controller enabled (a fan mode was set from Home Assistant).");
         }

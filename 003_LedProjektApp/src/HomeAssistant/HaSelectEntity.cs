@@ -11,4 +11,4 @@ namespace LedProjekt.App.HomeAssistant;
 /// <param name="FanId">Die ID des verlngerten Gerätes (Meist Child).</param>
 /// <param name="Options">Die enthaltenen Optionen.</param>
 /// <param name="IsMaster">Gibt an, ob es sich um das Master-Entity handelt.</param>
-public sealed record HaSelectEntity( string ObjectId, string Name, string UniqueId, string FanId, string[] Options, bool IsMaster );
+public sealed record HaSelectEntity( string ObjectId, string Name, string UniqueId, string? FanId, string[] Options, bool IsMaster );

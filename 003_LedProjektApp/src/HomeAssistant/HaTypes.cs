@@ -22,6 +22,48 @@ public sealed record HaSensorConfig
     public required HaDevice Device       { get; init; }
 }
 
+public sealed record HaLightConfig
+{
+    public required string Name           { get; init; }
+    public required string UniqueId       { get; init; }
+    public required string ObjectId       { get; init; }
+    public required string CommandTopic   { get; init; }
+    public required string StateTopic     { get; init; }
+    public required string AvailabilityTopic { get; init; }
+    /// <summary>
+    /// JSON-schema light: commands and state are the JSON of HaLightCommand / HaLightState,
+    /// with an RGB colour and a brightness of 0–255.
+    /// </summary>
+    public string Schema                  { get; init; } = "json";
+    public string[] SupportedColorModes   { get; init; } = ["rgb"];
+    public bool ColorMode                 { get; init; } = true;
+    public bool Brightness                { get; init; } = true;
+    public int BrightnessScale            { get; init; } = 255;
+    public bool Effect                    { get; init; } = true;
+    public required string[] EffectList   { get; init; }
+    public required HaDevice Device       { get; init; }
+}
+
+public sealed record HaSelectConfig
+{
+    public required string Name           { get; init; }
+    public required string UniqueId       { get; init; }
+    public required string ObjectId       { get; init; }
+    public required string CommandTopic   { get; init; }
+    public required string StateTopic     { get; init; }
+    public required string AvailabilityTopic { get; init; }
+    public required string[] Options      { get; init; }
+    public required HaDevice Device       { get; init; }
+}
+
+/// <summary>The device every entity is grouped under in HA.</summary>
+public sealed record HaDevice
+{
+    public required string[] Identifiers  { get; init; }
+    public required string Name           { get; init; }
+    public required string SwVersion      { get; init; }
+}
+
 public sealed record HaRgb
 {
     /// <summary>
@@ -61,6 +103,6 @@ public sealed record HaLightEntity(
     string ObjectId,
     string Name,
     string UniqueId,
-    Core.Capability.LedDevice Device,
+    Core.Capability.LedDevice? Device,
     string[] EffectList,
     bool IsMaster);

@@ -237,7 +237,7 @@ namespace LedProjekt.App.Services
             catch (Exception ex)
             {
                 AppLogger.Warn("Update: portable check failed: " + ex.Message);
-                return null;
+                throw;
             }
         }
 

@@ -199,8 +199,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             if (SelectedDevice != null)
             {
-                await ApplyToVmAsync(SelectedDevice).ConfigureAwait(true);
-                StatusMessage = $"Farbe {SelectedDevice.DesiredColorHex} auf '{SelectedDevice.Name}' gesetzt.";
+                StatusMessage = await ApplyToVmAsync(SelectedDevice).ConfigureAwait(true)
+                    ? $"Farbe {SelectedDevice.DesiredColorHex} auf '{SelectedDevice.Name}' gesetzt."
+                    : $"Farbe {SelectedDevice.DesiredColorHex} auf '{SelectedDevice.Name}' fehlgeschlagen (siehe Log).";
                 return;
             }
 
@@ -1951,7 +1952,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         AppLogger.Info($"Fan benchmark done: {done} ok, {failed} failed");
     }
 
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task TestFan(FanChannelViewModel vm)
     {
         if (vm == null || _fanController == null) return;
