@@ -199,6 +199,7 @@ public sealed partial class NetworkViewModel : ObservableObject, IDisposable
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
             await ApplyOneAsync(lamp, cts.Token).ConfigureAwait(true);
+            lamp.State = "on";
             HaStatus = "✓ " + lamp.Name + " gesetzt";
         }
         catch (Exception ex) { HaStatus = "✗ " + lamp.Name + ": " + ex.Message; }
@@ -219,6 +220,7 @@ public sealed partial class NetworkViewModel : ObservableObject, IDisposable
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
                 await ApplyOneAsync(lamp, cts.Token).ConfigureAwait(true);
+                lamp.State = "on";
                 ok++;
             }
             catch (Exception ex) { AppLogger.Warn($"HA apply {lamp.EntityId}: {ex.Message}"); }
@@ -234,6 +236,7 @@ public sealed partial class NetworkViewModel : ObservableObject, IDisposable
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
             await _ha.TurnOnAsync(lamp.EntityId, cts.Token).ConfigureAwait(true);
+            lamp.State = "on";
             HaStatus = "✓ " + lamp.Name + " an";
         }
         catch (Exception ex) { HaStatus = "✗ " + lamp.Name + ": " + ex.Message; }
@@ -247,6 +250,7 @@ public sealed partial class NetworkViewModel : ObservableObject, IDisposable
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
             await _ha.TurnOffAsync(lamp.EntityId, cts.Token).ConfigureAwait(true);
+            lamp.State = "off";
             HaStatus = "✓ " + lamp.Name + " aus";
         }
         catch (Exception ex) { HaStatus = "✗ " + lamp.Name + ": " + ex.Message; }
