@@ -28,7 +28,7 @@ public sealed class CommandRouter : IDisposable
 
     // Flash pulse timing: 150 ms on/off → ~3.3 Hz, the sweet spot for a "flash"
     // alert that stays human-visible without feeling epileptic. Non-persistent
-    // blink (Flash=long) runs 4 pulses ≈ 1.2 s which covers long door-open cases.
+    // blink (a long flash) runs 4 pulses ≈ 1.2 s which covers long door-open cases.
     private const int PulseIntervalMs = 150;
     private const string FlashEffectId = "ha-flash";
 
@@ -193,10 +193,10 @@ public sealed class CommandRouter : IDisposable
                 Effect = cmd.Effect
             }).ConfigureAwait(false);
         }
-        else if (!string.IsNullOrEmpty(cmd.Flash))
+        else if (cmd.Flash != null)
         {
-            // "long" gives 4 pulses, any other non-empty value gives 2.
-            var flashCycles = string.Equals(cmd.Flash, "long", StringComparison.OrdinalIgnoreCase) ? 4 : 2;
+            // A long flash (flash_time_long seconds) gives 4 pulses, any other flash gives 2.
+            var flashCycles = cmd.Flash == HaLightConfig.FlashSecondsLong ? 4 : 2;
             await _ledController.StartEffectAsync(Targets(light), new HaPulseEffect(blink: false, flashCycles), ctx,
                 null, ct).ConfigureAwait(false);
             try

@@ -4,7 +4,8 @@ using System.Text.Json.Serialization;
 namespace LedProjekt.App.HomeAssistant;
 
 /// <summary>
-/// JSON for the HA MQTT payloads: snake_case names, null members left out. Output is stable for
+/// JSON for the HA MQTT payloads: snake_case names, null members left out unless a member says
+/// otherwise (HaLightState.Effect). Output is stable for
 /// equal values, so StatePublisher can compare payload strings.
 /// </summary>
 public static class HaJson

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace LedProjekt.App.HomeAssistant;
 
 public sealed record HaSensorConfig
@@ -41,6 +43,13 @@ public sealed record HaLightConfig
     public int BrightnessScale            { get; init; } = 255;
     public bool Effect                    { get; init; } = true;
     public required string[] EffectList   { get; init; }
+    /// <summary>
+    /// HA sends a short or long flash as <c>"flash": seconds</c> with these values; CommandRouter
+    /// tells a long one by <see cref="FlashSecondsLong"/>.
+    /// </summary>
+    public const int FlashSecondsLong = 10;
+    public int FlashTimeShort             { get; init; } = 2;
+    public int FlashTimeLong              { get; init; } = FlashSecondsLong;
     public required HaDevice Device       { get; init; }
 }
 
@@ -83,6 +92,11 @@ public sealed record HaLightState
     public int?            Brightness { get; init; }
     public HaRgb?          Color  { get; init; }
     public string?         ColorMode { get; init; }
+    /// <summary>
+    /// Written even when null: HA keeps the last effect while the key is missing, so
+    /// <c>"effect": null</c> is what tells it no effect runs any more.
+    /// </summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.Never)]
     public string?         Effect { get; init; }
 }
 
@@ -95,7 +109,8 @@ public sealed record HaLightCommand
     public int?    Brightness { get; init; }
     public HaRgb?  Color      { get; init; }
     public string? Effect     { get; init; }
-    public string? Flash      { get; init; }
+    /// <summary>Seconds: the light config's flash_time_short or flash_time_long.</summary>
+    public int?    Flash      { get; init; }
 }
 
 /// <summary>Describes a registered light entity.</summary>
