@@ -330,12 +330,22 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // DesiredColor does.
         var context = BuildEffectContext(selected);
 
-        // Run one effect on N devices with the same context.
-        await LedController.StartEffectAsync(
-            targets.Select(t => t.Device),
-            effect,
-            context,
-            temperature: ReadEffectTempC).ConfigureAwait(true);
+        // Run one effect on N devices with the same context. A refusal (e.g. a device from an
+        // outdated discovery) goes to the status line instead of escaping the command.
+        try
+        {
+            await LedController.StartEffectAsync(
+                targets.Select(t => t.Device),
+                effect,
+                context,
+                temperature: ReadEffectTempC).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error($"  FAIL effect '{effect.Id}': {ex.Message}", ex);
+            StatusMessage = "Effekt-Fehler: " + ex.Message;
+            return;
+        }
 
         StatusMessage = targets.Length == 1
             ? $"Effekt '{effect.Name}' läuft auf '{targets[0].Name}'."
@@ -1255,6 +1265,16 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 vm.CustomLabel = profile.CustomLabel;
                 vm.LoadCurvePoints(profile.Curve);
                 vm.LoadTuning(profile.EffectiveTuning);
+                // The stored mode picks the pill; which curve pill made an Auto profile is not
+                // stored, so none is shown for it.
+                vm.ActiveProfile = profile.Mode switch
+                {
+                    FanMode.TargetTemp => "Ziel",
+                    FanMode.Manual => "Manual",
+                    FanMode.Off => "Off",
+                    FanMode.BiosDefault => "Bios",
+                    _ => string.Empty,
+                };
             }
             Fans.Add(vm);
             AppLogger.Info($"  Fan '{fan.Name}' id={fan.Id} writable={fan.IsWritable} rpm={fan.CurrentRpm}");

@@ -110,6 +110,9 @@ public partial class FansView : UserControl
     {
         // Only channels in fixed-duty mode push their slider value.
         if (sender is not Slider slider) return;
+        // The binding's first value transfer also raises ValueChanged; only a drag, click or key
+        // on the slider is the user's, so a page load does not re-apply (and switch on) the fan.
+        if (!slider.IsMouseCaptureWithin && !slider.IsKeyboardFocusWithin) return;
         if (slider.DataContext is not FanChannelViewModel fan) return;
         // In any other mode the slider value is not what gets applied, so moving it sends nothing.
         if (fan.Mode != FanMode.Manual) return;
