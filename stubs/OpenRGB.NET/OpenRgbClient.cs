@@ -1,6 +1,7 @@
 // Stand-in for the OpenRGB SDK client and a simulated OpenRGB server with its LED controllers.
 // No socket is opened: servers live in-process, keyed by "ip:port", and answer only on loopback
-// addresses once started with SimulatedOpenRgbServer.Start. Only the members LedProjekt calls.
+// addresses once started with SimulatedOpenRgbServer.Start (127.0.0.1:6742 from the start). Only
+// the members LedProjekt calls.
 using System.Net;
 using System.Net.Sockets;
 
@@ -15,7 +16,8 @@ public static class SimulatedOpenRgbServer
         public bool Running = true;
     }
 
-    private static readonly Dictionary<string, Server> Servers = new();
+    // The server on OpenRGB's default port, where the program looks, runs from the start.
+    private static readonly Dictionary<string, Server> Servers = new() { ["127.0.0.1:6742"] = new Server() };
 
     /// <summary>Starts a server with fresh controllers at ip:port, replacing one already running there.</summary>
     public static void Start(string ip, int port)

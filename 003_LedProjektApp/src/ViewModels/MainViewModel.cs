@@ -588,6 +588,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Unsubscribed first in Dispose. OnLedDevicesChanged also checks _disposed for callbacks
         // already queued.
         LedController.DevicesChanged += OnLedDevicesChanged;
+        _effectRunner.StatusChanged += OnEffectStatusChanged;
         _fanController = fanController;
         _sensorProvider = sensorProvider;
         _ccdMonitor = ccdMonitor;
@@ -720,6 +721,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (_disposed) return;
         _disposed = true;
         LedController.DevicesChanged -= OnLedDevicesChanged;
+        _effectRunner.StatusChanged -= OnEffectStatusChanged;
         if (_ownsEffectRunner)
         {
             try { _effectRunner.Dispose(); } catch { /* best-effort */ }
@@ -1183,6 +1185,15 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // The matrix may come from a retry, but the reason always comes from the first pass, so
         // the report shows why a retry ran.
         return (matrix, retryReason);
+    }
+
+    private void OnEffectStatusChanged(object? sender, string message)
+    {
+        // The effect controller reports from its own loop; the status line belongs to the UI.
+        Application.Current?.Dispatcher.InvokeAsync(() =>
+        {
+            if (!_disposed) StatusMessage = message;
+        });
     }
 
     private void OnLedDevicesChanged()
