@@ -13,7 +13,7 @@ public class DetectionTests
     [Fact]
     public async Task Detector_MergesLedFanAndSensorProviders()
     {
-        int port = OpenRgbProviderTests.FreePort();
+        int port = TestHost.FreePort();
         SimulatedOpenRgbServer.Start("127.0.0.1", port);
         try
         {

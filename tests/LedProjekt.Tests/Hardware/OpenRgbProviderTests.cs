@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using LedProjekt.Core;
 using LedProjekt.Core.Capability;
 using LedProjekt.Hardware.Discovery;
@@ -11,7 +9,7 @@ namespace LedProjekt.Tests.Hardware;
 /// <summary>Each test gets its own simulated server on its own free port.</summary>
 public sealed class OpenRgbProviderTests : IDisposable
 {
-    private readonly int _port = FreePort();
+    private readonly int _port = TestHost.FreePort();
     private readonly OpenRgbLedProvider _provider;
 
     public OpenRgbProviderTests()
@@ -24,15 +22,6 @@ public sealed class OpenRgbProviderTests : IDisposable
     {
         _provider.Dispose();
         SimulatedOpenRgbServer.Stop("127.0.0.1", _port);
-    }
-
-    internal static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private Device ReadBack(int index)
@@ -109,7 +98,7 @@ public sealed class OpenRgbProviderTests : IDisposable
     [Fact]
     public async Task Offline_ServerIsUnavailableAndDetectorSkipsIt()
     {
-        using var offline = new OpenRgbLedProvider("127.0.0.1", FreePort(), "Auralis");
+        using var offline = new OpenRgbLedProvider("127.0.0.1", TestHost.FreePort(), "Auralis");
 
         Assert.False(await offline.IsAvailableAsync(default));
         Assert.Empty((await new CapabilityDetector([offline], [], []).RunAsync()).Leds);
