@@ -272,7 +272,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             await LedController.WriteHardwareAsync(
                 [vm.Device],
                 () => _ledProvider.SetEffectModeAsync(vm.Device, vm.ModeName, CancellationToken.None),
-                "hardware", effectId: vm.ModeName, context: null).ConfigureAwait(true);
+                "hardware", includeSiblingZones: true, effectId: vm.ModeName, context: null).ConfigureAwait(true);
             AppLogger.Info($"  OK mode '{vm.ModeName}' on '{vm.Name}'");
             StatusMessage = $"Modus '{vm.ModeName}' auf '{vm.Name}' gesetzt.";
         }

@@ -40,23 +40,30 @@ public sealed class LedControllerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task HardwareMode_IsSetByName_AndTheNextColourTakesTheDeviceBack()
+    public async Task HardwareMode_IsSetByName_HoldsBesideASiblingZonesEffect_AndTheNextColourTakesTheDeviceBack()
     {
-        // As the LEDs screen sets it (ApplyDeviceModeCommand).
-        await Controller.WriteHardwareAsync([Ram],
-            () => _host.OpenRgb.SetEffectModeAsync(Ram, "breathing", CancellationToken.None),
-            "hardware", effectId: "breathing", context: null);
+        LedDevice onboard = _leds.Single(d => d.Id == "0:0"), argb = _leds.Single(d => d.Id == "0:1");
+        await Controller.StartEffectAsync([onboard, argb], EffectRegistry.Find("colorcycle")!,
+            new EffectContext(new RgbColor(255, 255, 255), 2, 1, null));
 
-        var device = RamOnServer();
-        Assert.Equal("Breathing", device.Modes[device.ActiveModeIndex].Name);
-        Assert.Equal(("hardware", "breathing"), (Controller.GetState(Ram)!.Mode, Controller.GetState(Ram)!.EffectId));
+        // As the LEDs screen sets it (ApplyDeviceModeCommand), on one zone while the effect runs on both.
+        await Controller.WriteHardwareAsync([argb],
+            () => _host.OpenRgb.SetEffectModeAsync(argb, "Color Cycle", CancellationToken.None),
+            "hardware", includeSiblingZones: true, effectId: "Color Cycle", context: null);
+        await Task.Delay(400);
 
-        await Controller.UpdateColorAsync(Ram, new RgbColor(0, 0, 255));
+        var device = _host.OpenRgbDevices()[0];
+        Assert.Equal("Color Cycle", device.Modes[device.ActiveModeIndex].Name);
+        Assert.Equal(("hardware", "Color Cycle"), (Controller.GetState(argb)!.Mode, Controller.GetState(argb)!.EffectId));
+        Assert.Equal("hardware", Controller.GetState(onboard)!.Mode);
+        Assert.False(Controller.IsRunning);
 
-        device = RamOnServer();
+        await Controller.UpdateColorAsync(argb, new RgbColor(0, 0, 255));
+
+        device = _host.OpenRgbDevices()[0];
         Assert.Equal("Direct", device.Modes[device.ActiveModeIndex].Name);
-        Assert.All(device.Colors, c => Assert.Equal(new Color(0, 0, 255), c));
-        Assert.Equal("static", Controller.GetState(Ram)!.Mode);
+        Assert.All(device.Colors.Skip(4), c => Assert.Equal(new Color(0, 0, 255), c));
+        Assert.Equal("static", Controller.GetState(argb)!.Mode);
     }
 
     [Fact]
