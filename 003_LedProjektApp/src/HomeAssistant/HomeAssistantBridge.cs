@@ -158,6 +158,8 @@ public sealed class HomeAssistantBridge : IDisposable
             CommandRouter? router = null;
             StatePublisher? state = null;
             Action? devicesChanged = null;
+            HaEntityRegistry? registry = null;
+            DiscoveryPublisher? discovery = null;
 
             try
             {
@@ -176,12 +178,12 @@ public sealed class HomeAssistantBridge : IDisposable
                 connection = new MqttConnection(config);
 
                 var matrix = await AcquireDiscoveryMatrixAsync(ct).ConfigureAwait(false);
-                var registry = HaEntityRegistry.Build(
+                registry = HaEntityRegistry.Build(
                     matrix, settings, _openRgb, topics, deviceName, _swVersion);
 
                 router = new CommandRouter(registry, _openRgb, _auraDirect, _fanController, _ledController);
                 state = new StatePublisher(connection, topics, router, _fanController, _sensorProvider, registry, 5000);
-                var discovery = new DiscoveryPublisher(connection, topics);
+                discovery = new DiscoveryPublisher(connection, topics);
 
                 // Runs continuations asynchronously, so a TrySetResult from a broker or device
                 // event does not run the teardown inline on that event's thread.
@@ -237,6 +239,16 @@ public sealed class HomeAssistantBridge : IDisposable
                     _ledController.DevicesChanged -= devicesChanged;
 
                 state?.StopSensorLoop();
+
+                // A restart by ApplySettings removes this session's entities, so the next session
+                // exposes only what the new settings allow. Dispose and a dropped connection keep them.
+                bool restart;
+                lock (_gate) restart = ct.IsCancellationRequested && !_disposed && _settings.Enabled;
+                if (restart && connection is { IsConnected: true } && discovery != null && registry != null)
+                {
+                    try { await discovery.ClearDiscoveryAsync(registry, CancellationToken.None).ConfigureAwait(false); }
+                    catch (Exception ex) { AppLogger.Warn("HA: clearing discovery failed: " + ex.Message); }
+                }
 
                 if (connection != null)
                     await connection.DisconnectAsync("offline").ConfigureAwait(false);

@@ -99,6 +99,24 @@ public sealed class HomeAssistantBridgeTests : IAsyncLifetime
         _bridge.Dispose();
 
         Assert.True(await SeenAsync("t/status", "offline"));
+        // At the program's exit the entities stay in Home Assistant, shown as unavailable.
+        Assert.DoesNotContain(_seen, p => p.Key.StartsWith("homeassistant/") && p.Value == "");
+    }
+
+    [Fact]
+    public async Task SavedSettingsWithoutLights_RemoveTheLightsAndPublishTheRestAgain()
+    {
+        bool IsConfig(string k) => k.StartsWith("homeassistant/");
+        Assert.True(await TestHost.WaitUntilAsync(() => _seen.Keys.Count(IsConfig) == 14));
+        _seen.Clear();
+
+        // As MainViewModel hands on the Home Assistant screen's save.
+        _bridge.ApplySettings(Settings(_port) with { ExposeLights = false });
+
+        Assert.True(await TestHost.WaitUntilAsync(() =>
+            _seen.Keys.Count(IsConfig) == 14 && _bridge.Status.StartsWith("Verbunden")
+            && _seen.Where(p => IsConfig(p.Key)).All(p => (p.Value == "") == p.Key.StartsWith("homeassistant/light/"))));
+        Assert.Equal(5, _seen.Keys.Count(k => k.StartsWith("homeassistant/light/")));
     }
 
     [Fact]
