@@ -235,8 +235,11 @@ public sealed class AuraUsbDevice : IDisposable
             _writeBuffer[3] = 0x00;
             _writeBuffer[4] = generation;
 
-            // Always an output report, whichever transport ReportStrategy selected.
-            _stream.Write(_writeBuffer, 0, AuraUsbProtocol.ReportSize);
+            // Same transport as the firmware detection picked, as SendDirect does.
+            if (ReportStrategy == 1)
+                _stream.SetFeature(_writeBuffer, 0, AuraUsbProtocol.ReportSize);
+            else
+                _stream.Write(_writeBuffer, 0, AuraUsbProtocol.ReportSize);
         }
     }
 

@@ -171,15 +171,19 @@ public sealed class CcdMonitor : IDisposable
 
     public void Dispose()
     {
-        // Repeated calls do nothing.
-        if (_disposed)
+        // The gate keeps the counters from being released while Sample reads them. Repeated calls
+        // do nothing.
+        using (_gate.EnterScope())
         {
-            return;
-        }
+            if (_disposed)
+            {
+                return;
+            }
 
-        _disposed = true;
-        _counters?.Dispose();
-        _counters = null;
+            _disposed = true;
+            _counters?.Dispose();
+            _counters = null;
+        }
 
         GC.SuppressFinalize(this);
     }

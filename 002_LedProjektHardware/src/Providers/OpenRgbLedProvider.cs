@@ -17,8 +17,8 @@ namespace LedProjekt.Hardware.Providers;
 ///     → zone target:   UpdateZoneLeds
 ///       device target: UpdateLeds
 ///     → GetControllerCount().
-/// Failed operations are retried by a resilience pipeline (exponential backoff, three retries);
-/// argument, format and cancellation errors are not retried.
+/// Failed operations are retried by a resilience pipeline (exponential backoff, three retries) on
+/// a fresh connection; argument, format and cancellation errors are not retried.
 ///
 /// Thread-safety: a <see cref="Lock"/> guards the lazily-shared TCP connection, and a second lock
 /// serializes all SDK requests. The <see cref="OpenRgbClient"/> itself is not thread-safe.
@@ -51,7 +51,8 @@ public sealed class OpenRgbLedProvider : ILedProvider, IDisposable
 
         // Up to three retries after the first try, waiting 250, 500 and then 1000 ms. Argument,
         // format and cancellation errors fail at once because repeating the same input cannot
-        // help.
+        // help. Each retry drops the cached connection first, so a restarted daemon or a dropped
+        // TCP connection is met with a fresh one.
         _retry = new ResiliencePipelineBuilder()
             .AddRetry(new Polly.Retry.RetryStrategyOptions
             {
@@ -60,6 +61,11 @@ public sealed class OpenRgbLedProvider : ILedProvider, IDisposable
                 BackoffType = DelayBackoffType.Exponential,
                 ShouldHandle = new PredicateBuilder().Handle<Exception>(ex =>
                     ex is not ArgumentException and not FormatException and not OperationCanceledException),
+                OnRetry = _ =>
+                {
+                    Reconnect();
+                    return default;
+                },
             })
             .Build();
     }
@@ -269,9 +275,17 @@ public sealed class OpenRgbLedProvider : ILedProvider, IDisposable
             }
 
             var client = new OpenRGB.NET.OpenRgbClient(_host, _port, _clientName, false, 1000, 4);
-            client.Connect();
+            try
+            {
+                client.Connect();
+            }
+            catch
+            {
+                client.Dispose();
+                throw;
+            }
             // The client is stored only after Connect succeeds. A failed connect therefore leaves
-            // _client null, and the next call tries again.
+            // _client null, disposes the new client, and the next call tries again.
             _client = client;
         }
     }

@@ -110,6 +110,18 @@ public sealed class OpenRgbProviderTests : IDisposable
         var ram = (await _provider.EnumerateDevicesAsync(default)).Single(d => d.Id == "1");
         SimulatedOpenRgbServer.Stop("127.0.0.1", _port);
 
-        await Assert.ThrowsAsync<IOException>(() => _provider.SetSolidColorAsync(ram, new RgbColor(9, 9, 9), default));
+        // The retries reconnect, and the stopped server refuses them.
+        await Assert.ThrowsAsync<System.Net.Sockets.SocketException>(() => _provider.SetSolidColorAsync(ram, new RgbColor(9, 9, 9), default));
+    }
+
+    [Fact]
+    public async Task Offline_WriteAfterServerRestartReconnects()
+    {
+        var ram = (await _provider.EnumerateDevicesAsync(default)).Single(d => d.Id == "1");
+        SimulatedOpenRgbServer.Start("127.0.0.1", _port);
+
+        await _provider.SetSolidColorAsync(ram, new RgbColor(9, 9, 9), default);
+
+        Assert.Equal(Enumerable.Repeat(new Color(9, 9, 9), 8), ReadBack(1).Colors);
     }
 }
