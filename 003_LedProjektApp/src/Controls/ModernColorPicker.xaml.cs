@@ -66,6 +66,7 @@ namespace LedProjekt.App.Controls
         private bool _suppressRecompute;
         private bool _suppressHexInput;
         private bool _isApplyingHexInput;
+        private bool _sizeHandlersAttached;
 
         private enum DragTarget
         {
@@ -132,18 +133,24 @@ namespace LedProjekt.App.Controls
         {
             // Initial sync from property.
             OnSelectedColorChangedCore(SelectedColor);
-            // Re-enforce the SV box aspect ratio whenever its size changes.
-            SvBoxBorder.SizeChanged += (_, _) =>
+            // The size handlers are attached on the first load only, so a control that is
+            // unloaded and loaded again does not get another set.
+            if (!_sizeHandlersAttached)
             {
-                EnforceSvBoxAspect();
-                UpdateSvCursorPosition();
-            };
-            HueTrackBorder.SizeChanged += (_, _) => UpdateHueThumbPosition();
-            LightTrackBorder.SizeChanged += (_, _) =>
-            {
-                RebuildLightnessGradient();
-                UpdateLightThumbPosition();
-            };
+                _sizeHandlersAttached = true;
+                // Re-enforce the SV box aspect ratio whenever its size changes.
+                SvBoxBorder.SizeChanged += (_, _) =>
+                {
+                    EnforceSvBoxAspect();
+                    UpdateSvCursorPosition();
+                };
+                HueTrackBorder.SizeChanged += (_, _) => UpdateHueThumbPosition();
+                LightTrackBorder.SizeChanged += (_, _) =>
+                {
+                    RebuildLightnessGradient();
+                    UpdateLightThumbPosition();
+                };
+            }
             EnforceSvBoxAspect();
         }
 
@@ -411,10 +418,17 @@ namespace LedProjekt.App.Controls
             // value at 0 or 100.
             double sat = Clamp(p.X / w, 0.0, 1.0) * MaxPct;
             double val = (1.0 - Clamp(p.Y / h, 0.0, 1.0)) * MaxPct;
-            // Each assignment fires its own recompute, so SelectedColor changes twice per move,
-            // first with only saturation updated.
-            Saturation = sat;
-            Value = val;
+            // Both are set before a single recompute, so SelectedColor changes once per move and
+            // never carries the new saturation with the old value.
+            _suppressRecompute = true;
+            try
+            {
+                Saturation = sat;
+                Value = val;
+            }
+            finally { _suppressRecompute = false; }
+            RecomputeSelectedColorFromHsvl();
+            UpdateVisualsForHsvl();
         }
 
         private void HueTrack_MouseDown(object sender, MouseButtonEventArgs e)

@@ -109,8 +109,10 @@ public class PillRowToggle : ItemsControl
             Style = TryFindResource("PillRowToggleItemStyle") as Style
         };
         // Handled in the preview up-event, so the control decides the checked state before
-        // ToggleButton's own click toggling runs.
+        // ToggleButton's own click toggling runs. A keyboard click (Space or Enter) toggles first
+        // and then raises Click, where the same handler sets the checked state again.
         button.PreviewMouseLeftButtonUp += OnItemPreviewClick;
+        button.Click += OnItemPreviewClick;
         return button;
     }
 
@@ -145,12 +147,13 @@ public class PillRowToggle : ItemsControl
             // Matches the subscription made in GetContainerForItemOverride, so a recycled or
             // removed pill does not keep a handler.
             pill.PreviewMouseLeftButtonUp -= OnItemPreviewClick;
+            pill.Click -= OnItemPreviewClick;
         }
 
         base.ClearContainerForItemOverride(element, item);
     }
 
-    private void OnItemPreviewClick(object sender, MouseButtonEventArgs e)
+    private void OnItemPreviewClick(object sender, RoutedEventArgs e)
     {
         if (sender is not ToggleButton clicked)
         {

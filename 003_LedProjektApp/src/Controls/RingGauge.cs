@@ -387,8 +387,14 @@ public sealed class RingGauge : FrameworkElement
             IsFilled = false
         };
 
-        // An ArcSegment cannot draw a full circle when start and end coincide. At ArcFraction 1.0
-        // the two points are the same and nothing is drawn.
+        // An ArcSegment cannot draw a full circle when start and end coincide, so at ArcFraction
+        // 1.0 the first half of the ring goes in a segment of its own.
+        if (Math.Abs(endDeg - startDeg) >= 360d)
+        {
+            figure.Segments.Add(new ArcSegment(PolarPoint(center, radius, startDeg + 180d), new Size(radius, radius),
+                0d, false, SweepDirection.Clockwise, true));
+            isLargeArc = false;
+        }
         figure.Segments.Add(new ArcSegment(
             end,
             new Size(radius, radius),

@@ -187,9 +187,10 @@ public sealed class Sparkline : FrameworkElement
             return;
         }
 
-        // A negative padding is treated as zero.
+        // A negative padding is treated as zero. The line keeps the padding on the left and right,
+        // so the end dot and caps stay inside the control.
         var pad = Math.Max(0, Padding);
-        var plotW = Math.Max(1.0, w);
+        var plotW = Math.Max(1.0, w - pad * 2);
         var plotH = Math.Max(1.0, h);
 
         var min = double.PositiveInfinity;
@@ -208,7 +209,7 @@ public sealed class Sparkline : FrameworkElement
         var points = new Point[data.Count];
         for (var i = 0; i < data.Count; i++)
         {
-            var x = i * stepX;
+            var x = pad + i * stepX;
             // Y is flipped so larger values sit higher. With h = 36, pad = 4 and readings from 10
             // to 14, the value 10 lands at y = 32 and 14 at y = 4.
             var y = plotH - pad - (data[i] - min) / range * (plotH - pad * 2);
@@ -251,9 +252,9 @@ public sealed class Sparkline : FrameworkElement
             }
 
             // These close the area down to the bottom corners with unstroked edges. The last
-            // point's x equals plotW, so the right edge drops straight down.
-            fillFigure.Segments.Add(new LineSegment(new Point(plotW, plotH), isStroked: false));
-            fillFigure.Segments.Add(new LineSegment(new Point(0, plotH), isStroked: false));
+            // point's x equals pad + plotW, so the right edge drops straight down.
+            fillFigure.Segments.Add(new LineSegment(new Point(pad + plotW, plotH), isStroked: false));
+            fillFigure.Segments.Add(new LineSegment(new Point(pad, plotH), isStroked: false));
 
             var fillGeometry = new PathGeometry();
             fillGeometry.Figures.Add(fillFigure);

@@ -890,7 +890,9 @@ public sealed class FanController : IDisposable, IAsyncDisposable
                     return session;
                 }
             }
-            await previousHandBack.WaitAsync(ct).ConfigureAwait(false);
+            // A failed hand-back is not thrown here; the next pass logs it and starts the test. A
+            // cancelled token throws at the top of that pass.
+            await previousHandBack.WaitAsync(ct).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
         }
     }
 

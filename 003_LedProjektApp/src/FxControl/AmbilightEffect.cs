@@ -209,8 +209,10 @@ public sealed class AmbilightEffect : IHostedEffect
         }
         finally
         {
-            if (bmp != nint.Zero) DeleteObject(bmp);
+            // The memory DC goes first: a failed StretchBlt leaves the bitmap selected in it, and a
+            // selected bitmap cannot be deleted.
             if (mem != nint.Zero) DeleteDC(mem);
+            if (bmp != nint.Zero) DeleteObject(bmp);
             // The screen DC from GetDC is always released, even when a step above throws.
             ReleaseDC(nint.Zero, screenDc);
         }

@@ -46,19 +46,21 @@ public sealed class AudioPulseEffect : IHostedEffect
             OnStopped();
             // The reset stops the first Tick from decaying over the whole stopped interval.
             Interlocked.Exchange(ref _lastDecayTick, 0);
+            WasapiLoopbackCapture? capture = null;
             try
             {
-                var capture = new WasapiLoopbackCapture();
+                capture = new WasapiLoopbackCapture();
                 capture.DataAvailable += OnDataAvailable;
                 capture.StartRecording();
                 // Assigned only after StartRecording succeeds, so a failed start leaves nothing
-                // for OnStopped to tear down.
+                // for OnStopped to tear down; the catch below releases that capture.
                 _capture = capture;
                 AppLogger.Info($"Musik-Effekt: Loopback-Capture läuft ({capture.WaveFormat.SampleRate} Hz, {capture.WaveFormat.Channels} ch).");
             }
             catch (Exception ex)
             {
                 // No audio device / headless session — effect idles on the dimmed base colour.
+                capture?.Dispose();
                 _capture = null;
                 AppLogger.Warn($"Musik-Effekt: Audio-Capture nicht verfügbar ({ex.Message}) — LEDs zeigen gedimmte Basisfarbe.");
             }

@@ -218,9 +218,10 @@ public sealed class HomeAssistantBridge : IDisposable
                 // Backoff resets only after a complete, successful setup.
                 backoffMs = InitialBackoffMs;
 
-                // Returns on disconnect, device change or cancellation. WhenAny does not throw
-                // when the delay is cancelled.
-                await Task.WhenAny(disconnected.Task, Task.Delay(Timeout.Infinite, ct)).ConfigureAwait(false);
+                // Returns on disconnect or device change. Cancellation throws
+                // OperationCanceledException, caught below, and the wait leaves no registration
+                // on the loop token behind.
+                await disconnected.Task.WaitAsync(ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {

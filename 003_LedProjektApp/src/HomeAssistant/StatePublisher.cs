@@ -226,8 +226,6 @@ public sealed class StatePublisher : IDisposable
             {
                 changed = !_lastSensorValue.TryGetValue(sensor.SensorId, out var last)
                     || Math.Abs(last - value) >= SensorChangeThresholdC;
-                if (changed || heartbeat)
-                    _lastSensorValue[sensor.SensorId] = value;
             }
 
             if (changed || heartbeat)
@@ -235,7 +233,13 @@ public sealed class StatePublisher : IDisposable
                 // Invariant culture with one decimal gives "45.1" under every locale, never
                 // "45,1".
                 var payload = value.ToString("0.0", CultureInfo.InvariantCulture);
-                await SafePublishAsync(_topics.State("sensor", sensor.ObjectId), payload).ConfigureAwait(false);
+                // As with lights, the baseline moves only after a successful publish, so a failed
+                // or disconnected attempt is retried on the next tick.
+                if (await SafePublishAsync(_topics.State("sensor", sensor.ObjectId), payload).ConfigureAwait(false))
+                {
+                    using (_gate.EnterScope())
+                        _lastSensorValue[sensor.SensorId] = value;
+                }
             }
         }
     }

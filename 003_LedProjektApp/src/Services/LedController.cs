@@ -73,9 +73,10 @@ public sealed class LedController : IDisposable, IAsyncDisposable
     /// effect (not merely a pending setting).</summary>
     public bool IsRunning => _published.Values.Any(s => s.Mode == "effect");
 
-    /// <summary>Authoritative UI state. Devices from an outdated discovery get no state.</summary>
+    /// <summary>Authoritative UI state. Devices from an outdated discovery get no state. _devices is
+    /// read once, since a failed discovery may set it back to null meanwhile.</summary>
     public LedState? GetState(LedDevice device)
-        => _devices == null || _devices.Contains(device)
+        => _devices is not { } devices || devices.Contains(device)
             ? _published.GetValueOrDefault(Key(device))
             : null;
 

@@ -179,9 +179,21 @@ namespace LedProjekt.App.Services
 
                 // The hand-off must wait until the app has been prepared for the restart.
                 await _prepareForRestart().ConfigureAwait(true);
+                lock (_sync)
+                {
+                    // A channel switch during the preparation dropped this client and its download:
+                    // they are not applied, and the prepared app still shuts down.
+                    if (!ReferenceEquals(mgr, _mgr))
+                    {
+                        pending = null;
+                    }
+                }
                 // The updater is told to wait for this process to exit; the shutdown call below
                 // then starts that exit.
-                mgr.WaitExitThenApplyUpdates(pending);
+                if (pending is not null)
+                {
+                    mgr.WaitExitThenApplyUpdates(pending);
+                }
                 lock (_sync)
                 {
                     _pending = null;

@@ -65,7 +65,7 @@ public sealed class FanPresetStore
     /// <summary>All preset names, case-insensitively sorted for stable dropdown ordering.</summary>
     public IReadOnlyList<string> ListNames()
     {
-        var file = LoadFile();
+        var file = LoadFile() ?? new FanPresetFileDto();
         return file.Presets.Keys
             .OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
@@ -80,7 +80,7 @@ public sealed class FanPresetStore
         // A blank name returns null without reading the file.
         if (string.IsNullOrWhiteSpace(name)) return null;
         var file = LoadFile();
-        if (!file.Presets.TryGetValue(name.Trim(), out var dto)) return null;
+        if (file is null || !file.Presets.TryGetValue(name.Trim(), out var dto)) return null;
         var profiles = new Dictionary<string, FanProfile>(StringComparer.Ordinal);
         foreach (var (fanId, prof) in dto.Profiles)
             profiles[fanId] = prof.ToModel(fanId);
@@ -100,7 +100,9 @@ public sealed class FanPresetStore
         if (string.IsNullOrEmpty(key))
             throw new ArgumentException("Preset name must not be empty.", nameof(name));
 
+        // An unreadable file is left as it is, so its presets are not overwritten.
         var file = LoadFile();
+        if (file is null) return;
         // Replaces any preset stored under the same trimmed name.
         file.Presets[key] = new FanPresetDto
         {
@@ -117,12 +119,12 @@ public sealed class FanPresetStore
         if (string.IsNullOrWhiteSpace(name)) return false;
         var file = LoadFile();
         // The file is rewritten only when a preset was actually removed.
-        if (!file.Presets.Remove(name.Trim())) return false;
+        if (file is null || !file.Presets.Remove(name.Trim())) return false;
         SaveFile(file);
         return true;
     }
 
-    private FanPresetFileDto LoadFile()
+    private FanPresetFileDto? LoadFile()
     {
         // A missing file counts as empty and is not logged.
         if (!File.Exists(FilePath)) return new FanPresetFileDto();
@@ -133,10 +135,9 @@ public sealed class FanPresetStore
         }
         catch (Exception ex)
         {
-            // An unreadable file also counts as empty. The next Save then writes a file holding
-            // only the presets saved since then.
+            // An unreadable file reads as empty, and Save and Delete leave it unchanged.
             AppLogger.Warn($"Failed to load fan presets: {ex.Message} — treating as empty.");
-            return new FanPresetFileDto();
+            return null;
         }
     }
 

@@ -43,7 +43,7 @@ public partial class FanCurveEditor : UserControl
 
     public static readonly DependencyProperty IsReadOnlyProperty =
         DependencyProperty.Register(nameof(IsReadOnly), typeof(bool), typeof(FanCurveEditor),
-            new FrameworkPropertyMetadata(false));
+            new FrameworkPropertyMetadata(false, OnVisualParamChanged));
     public bool IsReadOnly
     {
         get => (bool)GetValue(IsReadOnlyProperty);

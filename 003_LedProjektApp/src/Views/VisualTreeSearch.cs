@@ -12,9 +12,9 @@ internal static class VisualTreeSearch
 {
     internal static T? FindVisualAncestor<T>(DependencyObject? from) where T : DependencyObject
     {
-        // Falls back to the logical parent when the visual parent is null, so content elements
-        // such as a Run inside a TextBlock still reach the enclosing control.
-        for (var current = from; current != null; current = VisualTreeHelper.GetParent(current) ?? LogicalTreeHelper.GetParent(current))
+        // Falls back to the logical parent when there is no visual parent, so content elements
+        // such as a Run inside a TextBlock, which are not visuals, still reach the enclosing control.
+        for (var current = from; current != null; current = (current is Visual ? VisualTreeHelper.GetParent(current) : null) ?? LogicalTreeHelper.GetParent(current))
         {
             // The start element itself is tested first, so a source that already is a T is
             // returned as is.
@@ -26,7 +26,7 @@ internal static class VisualTreeSearch
     /// <summary>Findet den DataContext, der als T typisiert ist, im Visual-Tree-Pfad nach oben.</summary>
     internal static T? FindAncestorDataContextOfType<T>(DependencyObject? from) where T : class
     {
-        for (var current = from; current != null; current = VisualTreeHelper.GetParent(current) ?? LogicalTreeHelper.GetParent(current))
+        for (var current = from; current != null; current = (current is Visual ? VisualTreeHelper.GetParent(current) : null) ?? LogicalTreeHelper.GetParent(current))
         {
             // Elements whose DataContext is null or of another type are skipped; the nearest
             // matching one wins, even if an outer element carries another T.

@@ -184,6 +184,20 @@ public sealed class FanControllerTests : IAsyncLifetime
         Assert.True(presets.Delete("Leise"));
         Assert.Null(presets.Load("Leise"));
     }
+
+    [Fact]
+    public void Presets_AnUnreadableFileIsNotOverwritten()
+    {
+        var presets = new FanPresetStore(_host.Folder);
+        const string damaged = "{ \"presets\": { \"Leise\": ";
+        File.WriteAllText(presets.FilePath, damaged);
+
+        presets.Save("Laut", Fans.Profiles);
+        presets.Delete("Leise");
+
+        Assert.Empty(presets.ListNames());
+        Assert.Equal(damaged, File.ReadAllText(presets.FilePath));
+    }
 }
 
 /// <summary>
