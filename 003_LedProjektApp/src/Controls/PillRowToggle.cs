@@ -160,6 +160,13 @@ public class PillRowToggle : ItemsControl
             return;
         }
 
+        // A mouse release counts only when the press began on this pill and the pointer is still
+        // on it; otherwise ToggleButton's own button-up releases the capture without a click.
+        if (e is MouseButtonEventArgs && !clicked.IsPressed)
+        {
+            return;
+        }
+
         var newValue = clicked.Content as string;
         // A pill whose Content is not a string ends the method here, so it neither changes the
         // selection nor raises PillClicked.

@@ -93,7 +93,8 @@ public sealed class FanPresetStore
             Profiles: profiles);
     }
 
-    public void Save(string name, FanProfileSet set)
+    /// <summary>Returns false when the file could not be read or written; the failure is logged.</summary>
+    public bool Save(string name, FanProfileSet set)
     {
         ArgumentNullException.ThrowIfNull(set);
         var key = name?.Trim();
@@ -102,16 +103,15 @@ public sealed class FanPresetStore
 
         // An unreadable file is left as it is, so its presets are not overwritten.
         var file = LoadFile();
-        if (file is null) return;
+        if (file is null) return false;
         // Replaces any preset stored under the same trimmed name.
         file.Presets[key] = new FanPresetDto
         {
             TickIntervalMs = set.TickIntervalMs,
             Profiles       = set.Profiles.ToDictionary(kv => kv.Key, kv => FanProfileDto.FromModel(kv.Value)),
         };
-        // SaveFile logs failures instead of throwing, so Save can return normally without writing
-        // anything.
-        SaveFile(file);
+        // SaveFile logs failures instead of throwing and reports them as false.
+        return SaveFile(file);
     }
 
     public bool Delete(string name)
@@ -141,16 +141,18 @@ public sealed class FanPresetStore
         }
     }
 
-    private void SaveFile(FanPresetFileDto file)
+    private bool SaveFile(FanPresetFileDto file)
     {
         try
         {
             var json = JsonSerializer.Serialize(file, JsonOptions);
             AtomicFile.WriteAllText(FilePath, json);
+            return true;
         }
         catch (Exception ex)
         {
             AppLogger.Error($"Failed to save fan presets: {ex.Message}", ex);
+            return false;
         }
     }
 }

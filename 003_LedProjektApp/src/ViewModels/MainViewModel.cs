@@ -1610,7 +1610,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Saves the controller's current profile set, not the view models, so only applied changes
         // are stored.
         var set = _fanController.Profiles;
-        _fanPresetStore.Save(name, set);
+        if (!_fanPresetStore.Save(name, set))
+        {
+            StatusMessage = $"Profil '{name}' konnte nicht gespeichert werden — Details im Log.";
+            return;
+        }
         RefreshFanPresetNames();
         SelectedFanPreset = name;
         NewFanPresetName = string.Empty;

@@ -192,8 +192,8 @@ public sealed class FanControllerTests : IAsyncLifetime
         const string damaged = "{ \"presets\": { \"Leise\": ";
         File.WriteAllText(presets.FilePath, damaged);
 
-        presets.Save("Laut", Fans.Profiles);
-        presets.Delete("Leise");
+        Assert.False(presets.Save("Laut", Fans.Profiles));
+        Assert.False(presets.Delete("Leise"));
 
         Assert.Empty(presets.ListNames());
         Assert.Equal(damaged, File.ReadAllText(presets.FilePath));
