@@ -1,7 +1,7 @@
 namespace LedProjekt.Core.Capability;
 
 /// <summary>
-/// Fassung B (EC-FB-006 / FB-006): neutraler Träger. Er weiß, dass es
+/// Neutraler Träger. Er weiß, dass es
 /// LEDs, Fans und Sensoren gibt, unabhängig davon, welcher Provider sie
 /// geliefert hat.
 /// </summary>

@@ -1,6 +1,6 @@
 namespace LedProjekt.Core.Capability;
 
-/// <summary>Fassung B (EC-FB-006): normalisierter Fan-Kanal.</summary>
+/// <summary>Normalisierter Fan-Kanal.</summary>
 public sealed record FanChannel(
     string Id,
     string Name,

@@ -1,7 +1,7 @@
 namespace LedProjekt.Core.Capability;
 
 /// <summary>
-/// Anzeigenamen für Fan-Kanäle (EC-FB-172) aus der Kanalkennung
+/// Anzeigenamen für Fan-Kanäle aus der Kanalkennung
 /// (Id, RawName). Kanal 0 (fan_1) = „CPU Fan"; als GPU markierte Kanäle
 /// (Id/RawName) = „GPU Fan"; übrige Kanäle „System Fan N". Namen sind
 /// nur Anzeige.

@@ -1,6 +1,6 @@
 namespace LedProjekt.Core.Capability;
 
-/// <summary>Fassung B (EC-FB-006): normalisiertes LED-Gerät.</summary>
+/// <summary>Normalisiertes LED-Gerät.</summary>
 public sealed record LedDevice(
     string Id,
     string Name,

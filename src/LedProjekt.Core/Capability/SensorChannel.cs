@@ -1,6 +1,6 @@
 namespace LedProjekt.Core.Capability;
 
-/// <summary>Fassung B (EC-FB-006): normalisierter Sensor-Kanal.</summary>
+/// <summary>Normalisierter Sensor-Kanal.</summary>
 public sealed record SensorChannel(
     string Id,
     string Name,

@@ -1,8 +1,8 @@
 namespace LedProjekt.Core.Capability;
 
 /// <summary>
-/// Register-Bereinigung fest verdrahtet ohne Nutzeroption (Spezifikation
-/// 2.2.3.3). LHM meldet neben Livewerten auch STATISCHE Grenz-Register
+/// Register-Bereinigung fest verdrahtet ohne Nutzeroption.
+/// LHM meldet neben Livewerten auch STATISCHE Grenz-Register
 /// (z. B. CPU Package CRITICAL 115 °C) als eigene Messzeilen — ungefiltert
 /// erscheint °C doppelt (112 + 115).
 /// </summary>

@@ -2,8 +2,7 @@ namespace LedProjekt.Core.Capability;
 
 /// <summary>
 /// Sensorstand eines Erfassungszyklus. <see cref="Values"/> enthält
-/// Core-Schlüssel als reines .NET-<see cref="double"/>; kein LHM-Typ
-/// (EC-FB-003).
+/// Core-Schlüssel als reines .NET-<see cref="double"/>; kein LHM-Typ.
 /// </summary>
 public sealed record SensorSnapshot(
     DateTimeOffset CapturedAt,
