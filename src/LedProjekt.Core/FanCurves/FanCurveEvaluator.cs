@@ -37,7 +37,7 @@ public sealed class FanCurveEvaluator
         // timestamps.
         var dt = Math.Clamp(dtSeconds, 0.001, 10.0);
 
-        // LAT-9: Temp-Glättung (Zeitkonstante)
+        // Temp-Glättung (Zeitkonstante)
         double smoothedTemp;
         if (tuning.TempSmoothingSeconds <= 0 || _smoothedTempC == null)
         {
@@ -78,7 +78,7 @@ public sealed class FanCurveEvaluator
         var zeroRpm = tuning.ZeroRpmEnabled && target <= 0;
         var targetPct = zeroRpm ? 0 : Math.Clamp(target, tuning.MinPercent, tuning.MaxPercent);
 
-        // LAT-9: Spin-up Impuls bei Stopp->Start
+        // Spin-up Impuls bei Stopp->Start
         var wasStopped = _lastOutput is <= 0;
         if (targetPct > 0 && wasStopped)
             _spinUpRemainingSec = tuning.SpinUpSeconds;
@@ -96,7 +96,7 @@ public sealed class FanCurveEvaluator
             _spinUpRemainingSec = 0;
         }
 
-        // LAT-10: Rampe (Limit pro Sekunde)
+        // Rampe (Limit pro Sekunde)
         double output;
         // The first call jumps straight to the target without ramping.
         if (_lastOutput is not { } last)
