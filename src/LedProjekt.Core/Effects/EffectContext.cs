@@ -4,7 +4,7 @@ namespace LedProjekt.Core.Effects
 
     /// <summary>
     /// Runtime settings a device effect needs on every tick. A record so the
-    /// host layer (LcdDeviceHandle) can pass one immutable snapshot per frame
+    /// host layer (LedController) can pass one immutable snapshot per frame
     /// without caring about which fields actually change.
     /// </summary>
     public sealed record EffectContext(

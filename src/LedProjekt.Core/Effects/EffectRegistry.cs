@@ -5,7 +5,7 @@ namespace LedProjekt.Core.Effects
 
     /// <summary>
     /// Static lookup of all known effects. Order in <see cref="All"/> is the
-    /// order the CLI / UI shows them in; Static first because it is the
+    /// order the UI shows them in; Static first because it is the
     /// zero-config fallback.
     /// </summary>
     public static class EffectRegistry
