@@ -4,7 +4,7 @@ namespace LedProjekt.Core.FanCurves
     using global::System.Collections.Generic;
 
     /// <summary>
-    /// Immutable aggregate persisted as <c>manager-fan-curves.json</c>.
+    /// Immutable aggregate persisted as <c>fan-profiles.json</c>.
     /// </summary>
     /// <param name="Version">Schema version of the JSON file.</param>
     /// <param name="ControllerEnabled">Master on/off for the background

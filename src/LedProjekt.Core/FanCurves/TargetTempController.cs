@@ -148,7 +148,7 @@ namespace LedProjekt.Core.FanCurves
 
             // ZeroRpm escape hatch: only when the user opted in does
             // the controller command a literal zero — the
-            // CurveEvaluator path applies the same magic for
+            // FanCurveEvaluator path applies the same magic for
             // consistency.
             var floor = tuning.ZeroRpmEnabled ? 0.0 : Math.Max(tuning.MinPercent, 15.0);
             // Math.Clamp throws when its minimum exceeds its maximum. Raising the ceiling to at
