@@ -105,7 +105,7 @@ public sealed class FanCurveEvaluator
         }
         else
         {
-            // Rampe karangt nur im Dauerlauf — Spin-up und 0-RPM bleiben bewusst ungefiltert
+            // Rampe greift nur im Dauerlauf — Spin-up und 0-RPM bleiben bewusst ungefiltert
             var rampUp = spinningUp || tuning.RampUpPercentPerSecond <= 0 ? double.PositiveInfinity : tuning.RampUpPercentPerSecond * dt;
             var rampDown = zeroRpm || tuning.RampDownPercentPerSecond <= 0 ? double.PositiveInfinity : tuning.RampDownPercentPerSecond * dt;
             output = last + Math.Clamp(targetPct - last, -rampDown, rampUp);
