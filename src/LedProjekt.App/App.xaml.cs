@@ -172,7 +172,7 @@ public partial class App : Application, IDisposable
             new[] { fanProvider },
             new[] { sensorProvider });
 
-        // Phase 5.8 App bootstrap — initialize + start the fan profile
+        // App bootstrap — initialize + start the fan profile
         // controller if the user enabled it. Default is OFF so the runner
         // doesn't claim fan output unless the user opted in.
         var fanProfileStore = new LedProjekt.App.Settings.FanProfileStore(null);
@@ -184,7 +184,7 @@ public partial class App : Application, IDisposable
             _fanController.Start();
         }
 
-        // v0.5.0: Effect Editor — runs animated LED effects across zone targets
+        // Effect Editor — runs animated LED effects across zone targets
         // (OpenRGB or Aura direct). Idle until the user opens the Editor view or
         // a fx.* command arrives via HA / API.
         _effectRunner = new LedProjekt.App.FxControl.EffectRunner(
