@@ -3,7 +3,7 @@ using LedProjekt.Hardware.Providers;
 
 namespace LedProjekt.App.Services
 {
-    /// <summary>Resolves the right writer for a device; separated from <see cref="LedApplicationService"/>.</summary>
+    /// <summary>Resolves the right writer for a device.</summary>
     public sealed class LedProviderRouter
     {
         private readonly ILedProvider _openRgb;
