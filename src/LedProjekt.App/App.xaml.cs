@@ -159,7 +159,7 @@ public partial class App : Application, IDisposable
 
         _lhmHost = new LedProjekt.Hardware.Lhm.LhmComputerHost();
         // Host and port must match the server that OpenRgbBootstrap probes and spawns.
-        _openRgb = new LedProjekt.Hardware.Providers.OpenRgbLedProvider("127.0.0.1", 6742, "Auralis");
+        _openRgb = new LedProjekt.Hardware.Providers.OpenRgbLedProvider(OpenRgbBootstrap.Host, OpenRgbBootstrap.Port, "Auralis");
         _auraDirect = new AsusAuraDirectLedProvider { EnumerationEnabled = true };
         var unknownHid = new UnknownHidLedProvider();
         AppLogger.Info("LhmComputerHost + OpenRgbLedProvider + AsusAuraDirectLedProvider + UnknownHidLedProvider instantiated.");
