@@ -122,9 +122,8 @@ public sealed class AudioPulseEffect : IHostedEffect
         const int bytesPerFloat = 4;
         // This counts individual floats, not per-channel frames, so interleaved samples from all
         // channels feed one RMS.
-        int frames = e.BytesRecorded / bytesPerFloat;
-        if (frames == 0) return;
-        int floatCount = frames;
+        int floatCount = e.BytesRecorded / bytesPerFloat;
+        if (floatCount == 0) return;
         double sum = 0;
         for (int i = 0; i < floatCount; i++)
         {
