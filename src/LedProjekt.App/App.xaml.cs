@@ -227,7 +227,6 @@ public partial class App : Application, IDisposable
         // exact same controller state.
         try
         {
-            var haSettings = appSettings.HomeAssistant;
             // On failure the field stays null, and MainViewModel then receives a null bridge.
             _haBridge = new HomeAssistantBridge(
                 detector: detector,
@@ -235,7 +234,7 @@ public partial class App : Application, IDisposable
                 auraDirect: _auraDirect,
                 fanController: _fanController,
                 sensorProvider: sensorProvider,
-                settings: haSettings,
+                settings: appSettings.HomeAssistant,
                 ledController: _effectRunner.Controller);
             _haBridge.Start();
         }

@@ -130,8 +130,7 @@ public sealed class CommandRouter : IDisposable
                 : step >= _cycles * 2 || step % 2 == 1;
             // Only the first ledCount entries are written, so ledCount must not exceed the buffer
             // length.
-            var span = buffer[..ledCount];
-            span.Fill(on ? ColorMath.Scale(ctx.BaseColor, ctx.Brightness) : RgbColor.Black);
+            buffer[..ledCount].Fill(on ? ColorMath.Scale(ctx.BaseColor, ctx.Brightness) : RgbColor.Black);
         }
     }
 

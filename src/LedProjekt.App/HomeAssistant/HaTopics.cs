@@ -89,9 +89,8 @@ public sealed class HaTopics
         if (string.IsNullOrEmpty(value)) return "x";
         var sb = new System.Text.StringBuilder(value.Length);
         bool lastWasSep = false;
-        foreach (var raw in value)
+        foreach (var c in value)
         {
-            char c = raw;
             if ((c >= 'a' && c <= 'z') || (c >= '0' && c <= '9'))
             {
                 sb.Append(c);
