@@ -315,7 +315,7 @@ public sealed class CommandRouter : IDisposable
         // An empty or null sensor id is replaced for Auto and TargetTemp only; Manual keeps what the
         // profile has.
         if ((mode is FanMode.Auto or FanMode.TargetTemp) && string.IsNullOrEmpty(sensor))
-            sensor = "synthetic:adaptive-max";
+            sensor = FanController.AdaptiveSensorId;
         _fanController.UpdateProfile(profile with { Mode = mode, TempSensorId = sensor });
 
         // HA is an explicit action — activating the controller is what makes the
