@@ -88,11 +88,11 @@ public sealed class CommandRouter : IDisposable
         {
             switch (component)
             {
-                case "light":
+                case HaTopics.ComponentLight:
                     var light = _registry.Lights.FirstOrDefault(l => l.ObjectId == objectId);
                     if (light != null) await HandleLightAsync(light, message.Payload, ct).ConfigureAwait(false);
                     break;
-                case "select":
+                case HaTopics.ComponentSelect:
                     var select = _registry.Selects.FirstOrDefault(s => s.ObjectId == objectId);
                     if (select != null) await HandleSelectAsync(select, _registry, message.Payload).ConfigureAwait(false);
                     break;

@@ -26,15 +26,15 @@ public sealed class DiscoveryPublisher
                 Name = l.Name,
                 UniqueId = l.UniqueId,
                 ObjectId = l.UniqueId,
-                CommandTopic = _topics.Command("light", l.ObjectId),
-                StateTopic = _topics.State("light", l.ObjectId),
+                CommandTopic = _topics.Command(HaTopics.ComponentLight, l.ObjectId),
+                StateTopic = _topics.State(HaTopics.ComponentLight, l.ObjectId),
                 AvailabilityTopic = _topics.Availability,
                 EffectList = l.EffectList,
                 Device = registry.Device
             };
             // Retained so HA rediscovers the entities after it restarts without the app
             // republishing.
-            await _connection.PublishRetainedAsync(_topics.Discovery("light", l.ObjectId),
+            await _connection.PublishRetainedAsync(_topics.Discovery(HaTopics.ComponentLight, l.ObjectId),
                 HaJson.Serialize(cfg), ct).ConfigureAwait(false);
         }
 
@@ -45,13 +45,13 @@ public sealed class DiscoveryPublisher
                 Name = s.Name,
                 UniqueId = s.UniqueId,
                 ObjectId = s.UniqueId,
-                CommandTopic = _topics.Command("select", s.ObjectId),
-                StateTopic = _topics.State("select", s.ObjectId),
+                CommandTopic = _topics.Command(HaTopics.ComponentSelect, s.ObjectId),
+                StateTopic = _topics.State(HaTopics.ComponentSelect, s.ObjectId),
                 AvailabilityTopic = _topics.Availability,
                 Options = s.Options,
                 Device = registry.Device
             };
-            await _connection.PublishRetainedAsync(_topics.Discovery("select", s.ObjectId),
+            await _connection.PublishRetainedAsync(_topics.Discovery(HaTopics.ComponentSelect, s.ObjectId),
                 HaJson.Serialize(cfg), ct).ConfigureAwait(false);
         }
 
@@ -63,11 +63,11 @@ public sealed class DiscoveryPublisher
                 Name = s.Name,
                 UniqueId = s.UniqueId,
                 ObjectId = s.UniqueId,
-                StateTopic = _topics.State("sensor", s.ObjectId),
+                StateTopic = _topics.State(HaTopics.ComponentSensor, s.ObjectId),
                 AvailabilityTopic = _topics.Availability,
                 Device = registry.Device
             };
-            await _connection.PublishRetainedAsync(_topics.Discovery("sensor", s.ObjectId),
+            await _connection.PublishRetainedAsync(_topics.Discovery(HaTopics.ComponentSensor, s.ObjectId),
                 HaJson.Serialize(cfg), ct).ConfigureAwait(false);
         }
         AppLogger.Info($"HA: discovery published — {registry.Lights.Count} lights, {registry.Selects.Count} selects, {registry.Sensors.Count} sensors.");
@@ -78,11 +78,11 @@ public sealed class DiscoveryPublisher
         // An empty retained payload removes each entity from HA and drops the retained config from
         // the broker.
         foreach (var l in registry.Lights)
-            await _connection.PublishRetainedAsync(_topics.Discovery("light", l.ObjectId), "", ct).ConfigureAwait(false);
+            await _connection.PublishRetainedAsync(_topics.Discovery(HaTopics.ComponentLight, l.ObjectId), "", ct).ConfigureAwait(false);
         foreach (var s in registry.Selects)
-            await _connection.PublishRetainedAsync(_topics.Discovery("select", s.ObjectId), "", ct).ConfigureAwait(false);
+            await _connection.PublishRetainedAsync(_topics.Discovery(HaTopics.ComponentSelect, s.ObjectId), "", ct).ConfigureAwait(false);
         foreach (var s in registry.Sensors)
-            await _connection.PublishRetainedAsync(_topics.Discovery("sensor", s.ObjectId), "", ct).ConfigureAwait(false);
+            await _connection.PublishRetainedAsync(_topics.Discovery(HaTopics.ComponentSensor, s.ObjectId), "", ct).ConfigureAwait(false);
         AppLogger.Info("HA: discovery cleared (retained configs emptied).");
     }
 }

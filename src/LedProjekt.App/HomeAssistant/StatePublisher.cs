@@ -95,7 +95,7 @@ public sealed class StatePublisher : IDisposable
 
         // The cache is updated only after a successful publish, so a failed or disconnected
         // attempt is retried on the next loop tick.
-        if (await SafePublishAsync(_topics.State("light", light.ObjectId), payload).ConfigureAwait(false))
+        if (await SafePublishAsync(_topics.State(HaTopics.ComponentLight, light.ObjectId), payload).ConfigureAwait(false))
         {
             using (_gate.EnterScope())
                 _lastLightPayload[light.ObjectId] = payload;
@@ -106,7 +106,7 @@ public sealed class StatePublisher : IDisposable
     public async Task PublishSelectAsync(HaSelectEntity select)
     {
         var label = SelectStateLabel(select, _registry);
-        await SafePublishAsync(_topics.State("select", select.ObjectId), label).ConfigureAwait(false);
+        await SafePublishAsync(_topics.State(HaTopics.ComponentSelect, select.ObjectId), label).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -235,7 +235,7 @@ public sealed class StatePublisher : IDisposable
                 var payload = value.ToString("0.0", CultureInfo.InvariantCulture);
                 // As with lights, the baseline moves only after a successful publish, so a failed
                 // or disconnected attempt is retried on the next tick.
-                if (await SafePublishAsync(_topics.State("sensor", sensor.ObjectId), payload).ConfigureAwait(false))
+                if (await SafePublishAsync(_topics.State(HaTopics.ComponentSensor, sensor.ObjectId), payload).ConfigureAwait(false))
                 {
                     using (_gate.EnterScope())
                         _lastSensorValue[sensor.SensorId] = value;
