@@ -12,8 +12,8 @@ public sealed record HaSensorConfig
     /// <summary>
     /// These defaults apply when the object initializer leaves them out.
     /// </summary>
-    public string PayloadAvailable        { get; init; } = "online";
-    public string PayloadNotAvailable     { get; init; } = "offline";
+    public string PayloadAvailable        { get; init; } = HaTopics.PayloadOnline;
+    public string PayloadNotAvailable     { get; init; } = HaTopics.PayloadOffline;
     public string DeviceClass             { get; init; } = "temperature";
     public string UnitOfMeasurement       { get; init; } = "°C";
     public string StateClass              { get; init; } = "measurement";

@@ -207,7 +207,7 @@ public sealed class HomeAssistantBridge : IDisposable
                 // Order matters. Availability is announced before commands are accepted, and
                 // discovery precedes state so entities exist before their values arrive.
                 await connection.ConnectAsync(ct).ConfigureAwait(false);
-                await connection.PublishRetainedAsync(topics.Availability, "online", ct).ConfigureAwait(false);
+                await connection.PublishRetainedAsync(topics.Availability, HaTopics.PayloadOnline, ct).ConfigureAwait(false);
                 await connection.SubscribeAsync(topics.CommandWildcard, ct).ConfigureAwait(false);
                 await discovery.PublishDiscoveryAsync(registry, ct).ConfigureAwait(false);
                 await state.PublishAllAsync(ct).ConfigureAwait(false);
@@ -252,7 +252,7 @@ public sealed class HomeAssistantBridge : IDisposable
                 }
 
                 if (connection != null)
-                    await connection.DisconnectAsync("offline").ConfigureAwait(false);
+                    await connection.DisconnectAsync(HaTopics.PayloadOffline).ConfigureAwait(false);
 
                 router?.Dispose();
                 state?.Dispose();

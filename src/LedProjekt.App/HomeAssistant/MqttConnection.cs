@@ -195,7 +195,7 @@ public sealed class MqttConnection : IDisposable
         if (includeWill && !string.IsNullOrEmpty(config.WillTopic))
         {
             builder.WithWillTopic(config.WillTopic)
-                .WithWillPayload(System.Text.Encoding.UTF8.GetBytes("offline"))
+                .WithWillPayload(System.Text.Encoding.UTF8.GetBytes(HaTopics.PayloadOffline))
                 .WithWillRetain()
                 .WithWillQualityOfServiceLevel(MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce);
         }
