@@ -67,7 +67,7 @@ public sealed class CommandRouter : IDisposable
                     Brightness = (int)Math.Round(hw.Brightness * 255.0),
                     ColorMode = "rgb",
                     Effect = hw.EffectId == "ha-blink"
-                        ? "Blink"
+                        ? HaEntityRegistry.BlinkEffect
                         : hw.EffectId
                 };
             }
@@ -163,7 +163,7 @@ public sealed class CommandRouter : IDisposable
 
         // Blink is checked before hardware effects, so an effect list entry named Blink never
         // reaches the OpenRGB mode path.
-        if (string.Equals(cmd.Effect, "Blink", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(cmd.Effect, HaEntityRegistry.BlinkEffect, StringComparison.OrdinalIgnoreCase))
         {
             await _ledController.StartEffectAsync(Targets(light), new HaPulseEffect(blink: true), ctx,
                 null, ct).ConfigureAwait(false);
@@ -173,7 +173,7 @@ public sealed class CommandRouter : IDisposable
                 Brightness = bright,
                 Color = color,
                 ColorMode = "rgb",
-                Effect = "Blink"
+                Effect = HaEntityRegistry.BlinkEffect
             }).ConfigureAwait(false);
         }
         else if (!string.IsNullOrEmpty(cmd.Effect) && light.Device is { ProviderId: "openrgb" }
