@@ -87,7 +87,7 @@ public sealed class FanPresetStore
         // A preset stores no version or enabled flag, so a loaded preset always has the controller
         // enabled. A tick interval of zero or less becomes 1000 ms.
         return new FanProfileSet(
-            Version: 1,
+            Version: FanProfileSet.CurrentVersion,
             ControllerEnabled: true,
             TickIntervalMs: dto.TickIntervalMs <= 0 ? 1000 : dto.TickIntervalMs,
             Profiles: profiles);
