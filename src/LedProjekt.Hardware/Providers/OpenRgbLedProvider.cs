@@ -128,7 +128,7 @@ public sealed class OpenRgbLedProvider : ILedProvider, IDisposable
                 var c = controllers[i];
                 var vendor = string.IsNullOrWhiteSpace(c.Vendor) ? c.Name : c.Vendor;
                 // True when at least one mode of the controller supports per-LED colour.
-                bool hasEffects = c.Modes.Any(m => m.Flags.HasFlag(ModeFlags.HasPerLedColor));
+                bool supportsPerLedColor = c.Modes.Any(m => m.Flags.HasFlag(ModeFlags.HasPerLedColor));
 
                 int activeZoneCount = 0;
                 for (int z = 0; z < c.Zones.Length; z++)
@@ -155,14 +155,14 @@ public sealed class OpenRgbLedProvider : ILedProvider, IDisposable
                         // Fallback names are 1-based, so an unnamed zone at index 0 becomes "Zone
                         // 1".
                         var zoneName = string.IsNullOrWhiteSpace(zone.Name) ? $"Zone {z + 1}" : zone.Name;
-                        list.Add(new LedDevice($"{i}:{z}", $"{c.Name} — {zoneName}", vendor, n, Id, hasEffects));
+                        list.Add(new LedDevice($"{i}:{z}", $"{c.Name} — {zoneName}", vendor, n, Id, supportsPerLedColor));
                     }
                 }
                 else
                 {
                     // The whole-device count comes from the device LED array, not from summing
                     // zones, so zero-length zones add nothing.
-                    list.Add(new LedDevice(i.ToString(CultureInfo.InvariantCulture), c.Name, vendor, c.Leds.Length, Id, hasEffects));
+                    list.Add(new LedDevice(i.ToString(CultureInfo.InvariantCulture), c.Name, vendor, c.Leds.Length, Id, supportsPerLedColor));
                 }
             }
 
