@@ -1,4 +1,5 @@
 using HidSharp;
+using LedProjekt.Hardware.Asus;
 
 namespace LedProjekt.Hardware.Discovery;
 
@@ -43,7 +44,7 @@ public sealed class HidScannerService
     /// <see cref="HidDeviceStatus.Managed"/>. Everything else in <see cref="KnownVendors"/> is
     /// <see cref="HidDeviceStatus.KnownUnsupported"/>.
     /// </summary>
-    private static readonly HashSet<int> ManagedVids = new() { 0x0B05 };
+    private static readonly HashSet<int> ManagedVids = new() { AuraUsbProtocol.VendorId };
 
     /// <summary>
     /// Vendor labels by USB vendor ID.

@@ -1,6 +1,7 @@
 using HidSharp;
 using LedProjekt.Core;
 using LedProjekt.Core.Capability;
+using LedProjekt.Hardware.Asus;
 
 namespace LedProjekt.Hardware.Providers;
 
@@ -20,7 +21,7 @@ public sealed class UnknownHidLedProvider : ILedProvider
 
     /// <summary>VIDs with dedicated driver families that are authoritative for the entire vendor;
     /// they are excluded from the unknown-device fallback.</summary>
-    private static readonly HashSet<int> ExclusivelyHandled = new() { 0x0B05 };   // ASUS
+    private static readonly HashSet<int> ExclusivelyHandled = new() { AuraUsbProtocol.VendorId };   // ASUS
 
     /// <summary>
     /// USB Vendor IDs of major RGB-HID manufacturers. Any HID device with one of these VIDs
