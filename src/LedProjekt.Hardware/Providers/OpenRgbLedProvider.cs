@@ -220,8 +220,7 @@ public sealed class OpenRgbLedProvider : ILedProvider, IDisposable
             // For a zone entity this is the zone's LED count, and for a whole device it is the
             // count of all device LEDs.
             var leds = new Color[device.LedCount];
-            var packed = new Color(color.R, color.G, color.B);
-            Array.Fill(leds, packed);
+            Array.Fill(leds, new Color(color.R, color.G, color.B));
             using (_writeGate.EnterScope())
             {
                 EnsureConnected();
