@@ -52,7 +52,7 @@ public sealed class AuraUsbDevice : IDisposable
     public int MaxOutputReportLength { get; }
     public int MaxInputReportLength  { get; }
 
-    // Initialises the device: detects firmware via outputInp (feature fallback)
+    // Initialises the device: detects firmware via output/input (feature fallback)
     // and caches the 60-byte config table. Must be called before SetGeneration.
     public void Init()
     {

@@ -1,7 +1,7 @@
 namespace LedProjekt.Hardware.Discovery;
 
 /// <summary>
-/// Classification of a discovered HID device; the names are the only meaning the shown code gives.
+/// Classification of a discovered HID device.
 /// </summary>
 public enum HidDeviceStatus
 {
