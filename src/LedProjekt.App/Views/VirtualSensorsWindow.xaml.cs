@@ -8,7 +8,7 @@ using LedProjekt.Core.Capability;
 namespace LedProjekt.App.Views;
 
 /// <summary>
-/// M58-v0.7.9: Editor fuer virtuelle Sensoren. Liste links, Editor rechts.
+/// Editor fuer virtuelle Sensoren. Liste links, Editor rechts.
 /// Quellen werden als Checkboxen gezeigt — der Operator
 /// waehlt aus den vorhandenen Temp-Sensoren welche gemittelt/minimiert werden.
 /// </summary>
@@ -28,7 +28,7 @@ public partial class VirtualSensorsWindow : Window
 
         // Quellen sammeln: ALLE Temp-Sensoren ausser synthetic:* und virtuelle.
         // Virtuelle werden nicht als Quelle angeboten, um rekursive Aggregate
-        // zu verhindern (DoD: keine Zyklen).
+        // zu verhindern (keine Zyklen).
         foreach (var opt in main.TempSensors)
         {
             // The synthetic adaptive sensor and all virtual sensors are excluded; offering virtual
