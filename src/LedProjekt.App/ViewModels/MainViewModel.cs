@@ -997,7 +997,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(250));
             // Loopback only. The 250 ms token cancels the connect, which lands in the
             // OperationCanceledException branch.
-            await tcp.ConnectAsync("127.0.0.1", 6742, cts.Token).ConfigureAwait(true);
+            await tcp.ConnectAsync(OpenRgbBootstrap.Host, OpenRgbBootstrap.Port, cts.Token).ConfigureAwait(true);
             OpenRgbServerOnline = tcp.Connected;
             OpenRgbStatusText = tcp.Connected
                 ? $"Online · TCP 6742 erreichbar · {DateTime.Now:HH:mm:ss}"
