@@ -468,7 +468,7 @@ public sealed class RingGauge : FrameworkElement
         }
 
         // Cyan fallback — matches DefaultAccent so glow/tint stays consistent.
-        return Color.FromRgb(0x06, 0xB6, 0xD4);
+        return DefaultAccent.Color;
     }
 
     private static Color WithOpacity(Color c, double opacity)

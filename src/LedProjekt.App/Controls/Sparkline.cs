@@ -378,7 +378,7 @@ public sealed class Sparkline : FrameworkElement
             SolidColorBrush solid => solid.Color,
             GradientBrush gradient when gradient.GradientStops.Count > 0 =>
                 gradient.GradientStops[^1].Color,
-            _ => Color.FromRgb(0x06, 0xB6, 0xD4)
+            _ => DefaultLineBrush.Color
         };
     }
 

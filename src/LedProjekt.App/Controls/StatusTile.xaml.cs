@@ -318,7 +318,7 @@ public partial class StatusTile : UserControl
             SolidColorBrush solid => solid.Color,
             GradientBrush gradient when gradient.GradientStops.Count > 0 =>
                 gradient.GradientStops[^1].Color,
-            _ => Color.FromRgb(0x06, 0xB6, 0xD4)
+            _ => DefaultAccent.Color
         };
     }
 
