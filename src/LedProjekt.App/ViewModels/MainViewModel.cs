@@ -512,7 +512,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             if (!EnsureCpuMonitorInitialized()) return;
             // Die temperatures are matched by sensor name, never by cached index.
             var packages = CcdTemperatureMapper.Map(
-                Sensors.Select(s => (s.Name, (double?)s.CurrentValue)));
+                Sensors.Select(s => (s.Name, s.CurrentValue)));
             Cpu.Update(_ccdMonitor.Sample(packages), _ccdMonitor.Topology);
         }
         catch (Exception ex)
