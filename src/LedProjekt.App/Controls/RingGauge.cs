@@ -431,7 +431,7 @@ public sealed class RingGauge : FrameworkElement
         // and tracking arguments are not applied.
         var typeface = weight == FontWeights.SemiBold ? TypefaceSemiBold : TypefaceNormal;
 
-        var ft = new FormattedText(
+        return new FormattedText(
             text,
             CultureInfo.InvariantCulture,
             FlowDirection.LeftToRight,
@@ -439,8 +439,6 @@ public sealed class RingGauge : FrameworkElement
             emSize,
             brush,
             VisualTreeHelper.GetDpi(this).PixelsPerDip);
-
-        return ft;
     }
 
     private Brush? TryFindResourceBrush(string key)
