@@ -174,11 +174,11 @@ public sealed class RingGauge : FrameworkElement
     {
         // Square-ish default; clamp to a constant preferred size when width/height
         // are unconstrained (Auto sizing) so the gauge has non-zero geometry.
-        var size = double.IsInfinity(availableSize.Width) ? 116d : availableSize.Width;
+        var width = double.IsInfinity(availableSize.Width) ? 116d : availableSize.Width;
         // Without a finite constraint, a 116×116 square is reported. With a finite one, the
         // smaller side is used, so the gauge always stays square.
         var height = double.IsInfinity(availableSize.Height) ? 116d : availableSize.Height;
-        var side = Math.Min(size, height);
+        var side = Math.Min(width, height);
         return new Size(side, side);
     }
 
