@@ -843,11 +843,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             MbTempHistory.Append(mt);
         }
         var memSensor = PickMemorySensor();
-        if (memSensor?.CurrentValue is { } mtime)
+        if (memSensor?.CurrentValue is { } memt)
         {
-            MemTemp = mtime;
-            if (memSensor.PeakValue is { } mpeak) MemPeak = mpeak;
-            MemTempHistory.Append(mtime);
+            MemTemp = memt;
+            if (memSensor.PeakValue is { } memp) MemPeak = memp;
+            MemTempHistory.Append(memt);
         }
         var ssdSensor = PickStorageSensor();
         if (ssdSensor?.CurrentValue is { } st)
