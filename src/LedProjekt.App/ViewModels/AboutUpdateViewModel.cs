@@ -87,15 +87,15 @@ public sealed partial class AboutUpdateViewModel : ObservableObject
             // Created on the UI thread with ConfigureAwait(true), so progress callbacks set
             // Progress on the dispatcher.
             var p = new Progress<int>(v => Progress = v);
-            var v2 = await _updates.CheckAsync(p).ConfigureAwait(true);
-            if (v2 is null)
+            var version = await _updates.CheckAsync(p).ConfigureAwait(true);
+            if (version is null)
             {
                 StatusText = "Keine Updates — du bist aktuell.";
             }
             else
             {
                 UpdateReady = true;
-                StatusText = $"Update {v2} bereit. Klick „Neustarten“.";
+                StatusText = $"Update {version} bereit. Klick „Neustarten“.";
             }
         }
         catch (Exception ex) when (ex.Message.Contains("404", StringComparison.Ordinal))
