@@ -45,7 +45,7 @@ public sealed record AppSettings
 
     /// <summary>
     /// User-defined virtual sensors (aggregates). Each entry is serialised as a
-    /// <see cref="VirtualSensorSetting"/>; [LedProjekt.Core.Capability.VirtualSensors] resolves
+    /// <see cref="VirtualSensorSetting"/>; <see cref="LedProjekt.Core.Capability.VirtualSensorDef"/> resolves
     /// them against the live sensor tree.
     /// </summary>
     public List<VirtualSensorSetting> VirtualSensors { get; init; } = new();
@@ -64,7 +64,7 @@ public sealed record AppSettings
     public UpdatesSettings Updates { get; init; } = UpdatesSettings.Default;
 
     /// <summary>
-    /// LAN streaming listener settings.
+    /// Home Assistant REST settings of the Network screen: URL, token and lamps.
     /// </summary>
     public NetworkSettings Network { get; init; } = NetworkSettings.Default;
 
