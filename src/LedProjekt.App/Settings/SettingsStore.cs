@@ -9,7 +9,7 @@ namespace LedProjekt.App.Settings;
 /// <summary>
 /// A user-defined virtual sensor: an aggregate over other sensors (e.g. "Hottest core"
 /// = max of the per-thread CPU temps), resolved against the live sensor tree by
-/// <see cref="Core.Capability.VirtualSensors"/> rather than being read from the
+/// <see cref="Core.Capability.VirtualSensorDef"/> rather than being read from the
 /// hardware provider. The op is stored as its string name so the JSON stays
 /// readable and a future op reorder can't silently remap an existing sensor.
 /// </summary>
