@@ -7,7 +7,7 @@ using LedProjekt.App.Settings;
 namespace LedProjekt.App.ViewModels;
 
 /// <summary>
-/// ViewModel der Update-Sektion im AboutView — hält Stand zwischen Tab-Wechseln,
+/// ViewModel der Update-Sektion im AboutUpdateView — hält Stand zwischen Tab-Wechseln,
 /// damit der Progress-Balken nicht verschwindet wenn der Nutzer die Sektion
 /// zwischendurch verlässt.
 /// Network-Calls gehen über <see cref="UpdateService"/>, die Persistierung
